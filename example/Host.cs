@@ -122,6 +122,7 @@ namespace Example
             int id = 1;
             if (words[0].Length > 1 && words[0][0] == 'p' && char.IsDigit(words[0][1])) { id = int.Parse(words[0].Substring(1)); words = words.Skip(1).ToArray(); }
             float Number(int i) { return float.Parse(words[i], CultureInfo.InvariantCulture); }
+            if (words[0] != "player" && !roundStarted) StartRound();
             switch (words[0])
             {
                 case "player": spawns[spawns.Count + 1] = new Vec2((Fix)Number(1), (Fix)Number(2)); return;
@@ -131,10 +132,9 @@ namespace Example
                     Player(id).Input = Vec2.zero;
                     break;
                 case "wait": Run(Number(1)); break;
-                case "jump": if (!roundStarted) StartRound(); Player(id).Slime.JumpRequested = true; Frame(); break;
+                case "jump": Player(id).Slime.JumpRequested = true; Frame(); break;
                 case "key": StandIn.KeysDown.Add(words[1]); Frame(); break;
                 case "throw":
-                    if (!roundStarted) StartRound();
                     MachoThrow2 thrower = Player(id).Slime.GetComponent<MachoThrow2>();
                     thrower.OnEnterAbility(); thrower.SpawnBoulder(); Frame();
                     thrower.Fire(new Vec2((Fix)0.6, (Fix)0.8)); Frame();
