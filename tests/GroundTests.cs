@@ -8,8 +8,8 @@ namespace BelteVo.Tests
     {
         private static double Slide(string preset)
         {
-            Host host = Map(MapJson(Platform(preset, 0, 0, 4)), (0, 13));
-            host.Command("wait 0.5");
+            Host host = Map(MapJson(Platform(preset, 0, 0, 4, 0, 28)), (0, 13));
+            host.Command("wait 1");
             host.Command("move 1 0.5");
             double released = X(host);
             host.Command("wait 2");

@@ -38,10 +38,10 @@ namespace BelteVo.Tests
             return host;
         }
 
-        public static string Platform(string preset, float x, float y, float scale = 1, float rotation = 0)
+        public static string Platform(string preset, float x, float y, float scale = 1, float rotation = 0, float width = 6)
         {
             string presetJson = preset == null ? "" : FormattableString.Invariant($",\"PresetPlatform\":{{\"PresetPlatformName\":\"{preset}\",\"ScaleFactor\":{scale}}}");
-            return FormattableString.Invariant($"{{\"transform\":{{\"x\":{x},\"y\":{y}}},\"size\":{{\"width\":6,\"height\":1}},\"radius\":0.5,\"rotation\":{rotation}{presetJson}}}");
+            return FormattableString.Invariant($"{{\"transform\":{{\"x\":{x},\"y\":{y}}},\"size\":{{\"width\":{width},\"height\":1}},\"radius\":0.5,\"rotation\":{rotation}{presetJson}}}");
         }
 
         public static string MapJson(params string[] platforms) { return "{\"platforms\":[" + string.Join(",", platforms) + "]}"; }

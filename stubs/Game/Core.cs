@@ -155,7 +155,7 @@ public static class GameLobby
 public static class Constants
 {
     public const int ENVIRONMENTAL_PLAYER_ID = 256;
-    public static Fix WATER_HEIGHT = (Fix)(-12L);
+    public static Fix WATER_HEIGHT = (Fix)(-30L);
 }
 
 public static class SceneBounds
