@@ -82,6 +82,8 @@ public class GameSessionHandler : MonoBehaviour
     public Fix TimeBeforeSuddenDeath = (Fix)120L;
     /// <summary>Where players spawn when the round starts (the host fills it from its script).</summary>
     public List<Vec2> SpawnPoints = new List<Vec2>();
+    /// <summary>The round's seed, handed to the simulation when the round starts.</summary>
+    public uint RoundSeed = 1;
 
     private void Awake() { instance = this; }
     public static bool HasGameEnded() { return ended; }
@@ -90,6 +92,7 @@ public class GameSessionHandler : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void SpawnPlayers()
     {
+        Updater.InitSeed(RoundSeed);
         for (int i = 0; i < SpawnPoints.Count; i++) PlayerHandler.Get().SpawnPlayer(i + 1, SpawnPoints[i]);
         gameInProgress = true; ended = false;
     }
