@@ -43,6 +43,7 @@ namespace Example
             new GameObject("Background").AddComponent<SpriteRenderer>();
             new GameObject("Reflection").AddComponent<Camera>().gameObject.AddComponent<reflectiveCamera>();
             AudioManager audio = new GameObject("AudioManager").AddComponent<AudioManager>();
+            foreach (Transform t in UnityEngine.Object.FindObjectsOfType<Transform>(true)) world.Add(t.gameObject);
             audio.sounds = new[] { new Sound { name = "waterSplash", clip = AudioClip.Create("water splash", 441, 1, 44100, false), source = waves, volume = 1f } };
         }
 
@@ -50,9 +51,12 @@ namespace Example
         public static void ClearLevel()
         {
             if (GameSessionHandler.instance != null) GameSessionHandler.instance.EndRound();
-            foreach (FixTransform fix in UnityEngine.Object.FindObjectsOfType<FixTransform>(true)) UnityEngine.Object.Destroy(fix.gameObject);
+            foreach (Transform root in UnityEngine.Object.FindObjectsOfType<Transform>(true))
+                if (root != null && root.parent == null && !world.Contains(root.gameObject) && !root.gameObject.name.StartsWith("BepInEx_Manager"))
+                    UnityEngine.Object.Destroy(root.gameObject);
             PlayerHandler.Get().PlayerList().Clear();
         }
+        private static readonly HashSet<GameObject> world = new HashSet<GameObject>();
 
         /// <summary>Loads the plug-ins as the mod loader would: the map loader first, then this one.</summary>
         public static void LoadPlugins(bool withMapLoader)
@@ -63,6 +67,13 @@ namespace Example
             Console.WriteLine("Harmony patches of " + BelteVo.MelvolinPlugin.Guid + ": " + PatchedMethods().Count);
         }
         private static void LoadMapLoader() { Chainloader.Load(typeof(MapMaker.Plugin)); }
+
+        /// <summary>The engine quits: every object is destroyed, the plug-ins' OnDestroy runs.</summary>
+        public static void Quit()
+        {
+            StandIn.Clear();
+            Console.WriteLine("Harmony patches of " + BelteVo.MelvolinPlugin.Guid + " after quitting: " + PatchedMethods().Count);
+        }
 
         /// <summary>Every method patched under the plug-in's id.</summary>
         public static List<System.Reflection.MethodBase> PatchedMethods()
@@ -92,6 +103,7 @@ namespace Example
         {
             try { MapMaker.Lua_stuff.LuaMain.SetUpScriptFuncsons().DoString(code); }
             catch (MoonSharp.Interpreter.InterpreterException e) { Print("Lua error: " + e.DecoratedMessage); }
+            catch (Exception e) { Print("Lua error: " + e.Message); }
         }
 
         /// <summary>One frame: the game's simulation tick, then the engine's frame.</summary>
@@ -125,7 +137,10 @@ namespace Example
             if (words[0] != "player" && !roundStarted) StartRound();
             switch (words[0])
             {
-                case "player": spawns[spawns.Count + 1] = new Vec2((Fix)Number(1), (Fix)Number(2)); return;
+                case "player":
+                    spawns[spawns.Count + 1] = new Vec2((Fix)Number(1), (Fix)Number(2));
+                    PlayerHandler.Get().PlayerList().Add(new Player { Id = spawns.Count });
+                    return;
                 case "move":
                     Player(id).Input = new Vec2((Fix)Number(1), Fix.Zero);
                     Run(Number(2));
@@ -164,7 +179,7 @@ namespace Example
                 DPhysicsRoundedRect shape = platform.DPhysicsShape();
                 Vec2 e = shape.CalcExtents();
                 Print(string.Format(CultureInfo.InvariantCulture, "platform {0} pos={1} size={2:0.###}x{3:0.###} radius={4} rotation={5} [{6}]",
-                    platform.gameObject.name, platform.GetGroundBody().position, (double)e.x * 2, (double)e.y * 2, shape.radius, platform.GetGroundBody().rotation,
+                    platform.gameObject.name, platform.GetGroundBody().position, 2 * (double)(e.x + shape.radius), 2 * (double)(e.y + shape.radius), shape.radius, platform.GetGroundBody().rotation,
                     string.Join(", ", platform.GetComponents<Component>().Where(c => !(c is Transform)).Select(c => c.GetType().Name))));
             }
             foreach (FixTransform fix in UnityEngine.Object.FindObjectsOfType<FixTransform>())

@@ -18,4 +18,5 @@ host.LoadMap(files[0]);
 if (files.Length > 1)
     foreach (string line in File.ReadAllLines(files[1])) host.Command(line);
 host.PrintScene();
+Host.Quit();
 return 0;

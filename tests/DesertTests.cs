@@ -39,10 +39,11 @@ namespace BelteVo.Tests
         {
             Map(MapJson(Platform(null, 0, 0)));
             Fix water = SceneBounds.WaterHeight;
-            Map(DesertMap(Platform(null, 0, 0))).Command("wait 0.1");
+            Host host = Map(DesertMap(Platform(null, 0, 0)));
+            host.Command("wait 0.1");
             Assert.True(SceneBounds.WaterHeight < water - (Fix)1000);
             Assert.False(Object.FindObjectOfType<WaterWaves>().enabled);
-            Map(MapJson(Platform(null, 0, 0)));
+            host.LoadMap((System.Collections.Generic.Dictionary<string, object>)MiniJSON.Json.Deserialize(MapJson(Platform(null, 50, 0))));
             Assert.Equal(water, SceneBounds.WaterHeight);
             Assert.True(Object.FindObjectOfType<WaterWaves>().enabled);
         }

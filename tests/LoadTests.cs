@@ -52,6 +52,14 @@ namespace BelteVo.Tests
         }
 
         [Fact]
+        public void QuittingUnpatchesEverything()
+        {
+            var run = Start(null);
+            Assert.Contains("Harmony patches of " + MelvolinPlugin.Guid + ": 47", run.output);
+            Assert.Contains("Harmony patches of " + MelvolinPlugin.Guid + " after quitting: 0", run.output);
+        }
+
+        [Fact]
         public void WithoutTheMapLoaderNothingStaysPatched()
         {
             var run = Start(null, "--without-map-loader");

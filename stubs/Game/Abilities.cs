@@ -191,6 +191,7 @@ public class MachoThrow2 : Ability
     private void Awake()
     {
         physics = GetComponent<PlayerPhysics>();
+        boulderPrefab = Prefabs.Boulder;
         var preview = new GameObject("boulderDummy");
         preview.transform.SetParent(transform, false);
         boulderDummy = preview.AddComponent<SpriteRenderer>();

@@ -88,12 +88,13 @@ public class GameSessionHandler : MonoBehaviour
     private void Awake() { instance = this; }
     public static bool HasGameEnded() { return ended; }
 
-    /// <summary>Starts the round: one player per spawn point.</summary>
+    /// <summary>Starts the round: each player in the lobby spawns at its spawn point.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void SpawnPlayers()
     {
         Updater.InitSeed(RoundSeed);
-        for (int i = 0; i < SpawnPoints.Count; i++) PlayerHandler.Get().SpawnPlayer(i + 1, SpawnPoints[i]);
+        List<Player> players = PlayerHandler.Get().PlayerList();
+        for (int i = 0; i < players.Count && i < SpawnPoints.Count; i++) PlayerHandler.Get().SpawnPlayer(players[i], SpawnPoints[i]);
         gameInProgress = true; ended = false;
     }
 
@@ -121,11 +122,9 @@ public class PlayerHandler
     public List<Player> PlayerList() { return players; }
 
     /// <summary>Builds a player's object at a position, as the game does at round start.</summary>
-    public SlimeController SpawnPlayer(int id, Vec2 position)
+    public SlimeController SpawnPlayer(Player player, Vec2 position)
     {
-        Player player = GetPlayer(id);
-        if (player == null) { player = new Player { Id = id }; players.Add(player); }
-        var o = new GameObject("Player " + id);
+        var o = new GameObject("Player " + player.Id);
         o.AddComponent<FixTransform>();
         o.AddComponent<SpriteRenderer>().sortingLayerName = "Player";
         o.AddComponent<PlayerBody>();
