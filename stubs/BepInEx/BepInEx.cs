@@ -46,14 +46,12 @@ namespace BepInEx.Bootstrap
     /// <summary>Loads plugins as the mod loader does: each on its own object, its Awake run.</summary>
     public static class Chainloader
     {
-        public static readonly Dictionary<string, BaseUnityPlugin> PluginInfos = new Dictionary<string, BaseUnityPlugin>();
 
         public static BaseUnityPlugin Load(Type pluginType)
         {
             BepInPlugin info = (BepInPlugin)Attribute.GetCustomAttribute(pluginType, typeof(BepInPlugin));
             var holder = new GameObject("BepInEx_Manager " + info.Name);
             var plugin = (BaseUnityPlugin)holder.AddComponent(pluginType);
-            PluginInfos[info.GUID] = plugin;
             return plugin;
         }
     }
@@ -67,16 +65,13 @@ namespace BepInEx.Logging
     {
         public string SourceName { get; }
         public ManualLogSource(string sourceName) { SourceName = sourceName; }
-        public event Action<LogLevel, object> LogEvent;
         public void Log(LogLevel level, object data)
         {
             Console.WriteLine("[" + level.ToString().PadRight(7) + ":" + SourceName.PadLeft(10) + "] " + data);
-            LogEvent?.Invoke(level, data);
         }
         public void LogInfo(object data) { Log(LogLevel.Info, data); }
         public void LogWarning(object data) { Log(LogLevel.Warning, data); }
         public void LogError(object data) { Log(LogLevel.Error, data); }
-        public void LogMessage(object data) { Log(LogLevel.Message, data); }
     }
 }
 

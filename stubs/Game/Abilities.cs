@@ -228,7 +228,6 @@ public class Drill : Ability
 {
     public Vec2 drillOffset = new Vec2((Fix)1.2, Fix.Zero);
     private bool isDrilling;
-    public void SetDrilling(bool value) { isDrilling = value; }
     [MethodImpl(MethodImplOptions.NoInlining)]
     public override void UpdateSim(Fix SimDeltaTime) { }
 }

@@ -59,8 +59,6 @@ namespace UnityEngine
             if (colors.Length != pixels.Length) throw new ArgumentException("Texture2D.SetPixels32: size mismatch");
             Array.Copy(colors, pixels, pixels.Length);
         }
-        public Color GetPixel(int x, int y) { return pixels[Math.Clamp(y, 0, height - 1) * width + Math.Clamp(x, 0, width - 1)]; }
-        public void SetPixel(int x, int y, Color c) { pixels[y * width + x] = c; }
         public void Apply() { }
         public void Apply(bool updateMipmaps, bool makeNoLongerReadable) { }
     }
@@ -145,7 +143,6 @@ namespace UnityEngine
         public Color startColor { get; set; }
         public Color endColor { get; set; }
         public void SetPosition(int index, Vector3 position) { positions[index] = position; }
-        public Vector3 GetPosition(int index) { return positions[index]; }
     }
 
     public class Mesh : Object
@@ -190,7 +187,6 @@ namespace UnityEngine
         public int pixelHeight => Screen.height;
         public bool forceIntoRenderTexture { get; set; }
         public Rect rect { get; set; } = new Rect(0, 0, 1, 1);
-        public int commandBufferCount => buffers.Count;
         public void AddCommandBuffer(Rendering.CameraEvent evt, Rendering.CommandBuffer buffer) { buffers.Add((evt, buffer)); }
         public void RemoveCommandBuffer(Rendering.CameraEvent evt, Rendering.CommandBuffer buffer) { buffers.Remove((evt, buffer)); }
     }
@@ -294,9 +290,5 @@ namespace UnityEngine.SceneManagement
     public struct Scene
     {
         public string name;
-    }
-    public static class SceneManager
-    {
-        public static Scene GetActiveScene() { return new Scene { name = "Level" }; }
     }
 }

@@ -12,10 +12,7 @@ namespace UnityEngine
         public Vector3 localScale { get; set; } = Vector3.one;
 
         public Transform parent { get => parentValue; set => SetParent(value, true); }
-        public int childCount => children.Count;
-        public Transform GetChild(int index) { return children[index]; }
         public Transform Find(string childName) { return children.Find(c => c.gameObject.name == childName); }
-        public Transform root => parentValue == null ? this : parentValue.root;
 
         public void SetParent(Transform p) { SetParent(p, true); }
         public void SetParent(Transform p, bool worldPositionStays)
@@ -42,7 +39,6 @@ namespace UnityEngine
             set => localRotation = parentValue == null ? value : Quaternion.Inverse(parentValue.rotation) * value;
         }
         public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
-        public Vector3 localEulerAngles { get => localRotation.eulerAngles; set => localRotation = Quaternion.Euler(value); }
         public Vector3 lossyScale
         {
             get
@@ -52,21 +48,15 @@ namespace UnityEngine
                 return s;
             }
         }
-        public Vector3 right { get => rotation * Vector3.right; set => rotation = Quaternion.FromToRotation(Vector3.right, value); }
-        public Vector3 up { get => rotation * Vector3.up; set => rotation = Quaternion.FromToRotation(Vector3.up, value); }
-        public Vector3 forward => rotation * Vector3.forward;
+        public Vector3 right { get => rotation * Vector3.right; }
+        public Vector3 up { get => rotation * Vector3.up; }
 
         public Vector3 TransformPoint(Vector3 p) { return position + rotation * Vector3.Scale(lossyScale, p); }
-        public Vector3 TransformVector(Vector3 v) { return rotation * Vector3.Scale(lossyScale, v); }
-        public Vector3 TransformDirection(Vector3 v) { return rotation * v; }
         public Vector3 InverseTransformPoint(Vector3 p) { return InverseTransformVector(p - position); }
         public Vector3 InverseTransformVector(Vector3 v)
         {
             Vector3 local = Quaternion.Inverse(rotation) * v, s = lossyScale;
             return new Vector3(Div(local.x, s.x), Div(local.y, s.y), Div(local.z, s.z));
         }
-        public Vector3 InverseTransformDirection(Vector3 v) { return Quaternion.Inverse(rotation) * v; }
-        public void Rotate(Vector3 euler) { localRotation = localRotation * Quaternion.Euler(euler); }
-        public void Translate(Vector3 v) { position += v; }
     }
 }
