@@ -16,7 +16,6 @@ public static class Prefabs
     public static DynamicAbilityPickup AbilityPickup;
     public static GameObject GrowRay, ShrinkRay;
     public static ShootDuplicator Duplicator;
-    public static GameObject Smear;
 
     private static GameObject Body(string name, Fix gravity)
     {
@@ -51,7 +50,6 @@ public static class Prefabs
         Smoke = Circle<SmokeGrenade>("Smoke", (Fix)0.4, Fix.One);
         BlackHole = Circle<BlackHole>("BlackHole", (Fix)1.5, Fix.Zero);
         AbilityPickup = Circle<DynamicAbilityPickup>("AbilityPickup", (Fix)0.8, Fix.One);
-        Smear = Circle<Explosion>("Smear", (Fix)2.4, Fix.Zero).gameObject;
 
         GameObject boulder = Body("Boulder", Fix.One);
         DPhysicsRoundedRect shape = boulder.AddComponent<DPhysicsRoundedRect>();
