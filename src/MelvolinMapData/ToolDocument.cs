@@ -18,28 +18,25 @@ namespace MelvolinMapData
         static readonly string[] EventTypes = { "arrow", "grenade", "blackhole", "whitehole", "mine", "missile", "smoke", "explosion", "ability", "boulder", "laser", "wind", "magnet", "grow", "shrink", "duplicator" };
 
         /// <summary>
-        /// Refuses what the runtime cannot run: unknown event types and abilities, clocks that
-        /// would never advance, motions whose timing divides by zero, and factors used as divisors.
+        /// Refuses what the runtime cannot run: unknown event types and abilities, motions and sand
+        /// ramps whose timing divides by zero, and zero factors used as divisors.
         /// </summary>
         public void Validate()
         {
-            if (Events == null || Motions == null || Surfaces == null || Bodies == null || PlayerLoadouts == null) throw new ArgumentException("Documento incompleto.");
             foreach (var e in Events)
             {
                 if (Array.IndexOf(EventTypes, e.Type) < 0) throw new ArgumentException("Tipo de evento desconhecido: " + e.Type);
-                if (e.Count < 0 || e.Interval < 0) throw new ArgumentException("Relogio de evento invalido: " + e.Name);
                 if ((e.Type == "grow" || e.Type == "shrink") && e.HoleGrowth == 0) throw new ArgumentException("HoleGrowth zero: " + e.Name);
                 if (e.Type == "ability" && e.Ability != "Random" && AbilityCatalog.Find(e.Ability) == null) throw new ArgumentException("Habilidade desconhecida: " + e.Ability);
             }
             foreach (var m in Motions) m.Validate();
             foreach (var s in Surfaces)
-                if (s.SandFullSeconds <= s.SandRampStart || s.DamageMultiplier < 0) throw new ArgumentException("Opcoes de superficie invalidas: " + s.Id);
+                if (s.SandFullSeconds <= s.SandRampStart) throw new ArgumentException("Opcoes de superficie invalidas: " + s.Id);
             foreach (var b in Bodies)
-                if (b.MassFactor <= 0) throw new ArgumentException("MassFactor deve ser positivo: " + b.Id);
+                if (b.MassFactor == 0) throw new ArgumentException("MassFactor zero: " + b.Id);
             foreach (var p in PlayerLoadouts)
                 for (int slot = 0; slot < 3; slot++)
                     if (p.Get(slot) != AbilityCatalog.Keep && AbilityCatalog.Find(p.Get(slot)) == null) throw new ArgumentException("Habilidade desconhecida: " + p.Get(slot));
-            if (OverrideRoundTimer && RoundSeconds <= 0) throw new ArgumentException("RoundSeconds deve ser positivo.");
             if (DesertHeat != null) DesertHeat.Validate();
         }
     }
@@ -65,17 +62,14 @@ namespace MelvolinMapData
         public string Mode = "pingpong"; public bool Smooth = true;
         public double Start, TravelSeconds = 2, PauseSeconds, SpinDegrees;
 
+        /// <summary>
+        /// Legs between points divide by TravelSeconds, and steps by their own Seconds.
+        /// </summary>
         public void Validate()
         {
-            if (Points == null || Steps == null || (Mode != "once" && Mode != "loop" && Mode != "pingpong")) throw new ArgumentException("Trajeto invalido: " + Id);
-            if (Steps.Count == 0)
-            {
-                if (Points.Count > 0 && TravelSeconds <= 0) throw new ArgumentException("TravelSeconds deve ser positivo: " + Id);
-                return;
-            }
+            if (Steps.Count == 0 && Points.Count > 0 && TravelSeconds <= 0) throw new ArgumentException("TravelSeconds deve ser positivo: " + Id);
             foreach (var s in Steps)
-                if ((s.Kind != "move" && s.Kind != "rotate") || s.Seconds <= 0) throw new ArgumentException("Etapa de trajeto invalida: " + Id);
-            if (Mode == "loop" && TravelSeconds <= 0) throw new ArgumentException("TravelSeconds deve ser positivo: " + Id);
+                if (s.Seconds <= 0) throw new ArgumentException("Etapa de trajeto sem duracao: " + Id);
         }
     }
 
@@ -102,12 +96,12 @@ namespace MelvolinMapData
         public double MinInterval = 10, MaxInterval = 20, ChancePercent = 50, Duration = 10, StartDelay = 0;
 
         /// <summary>
-        /// DesertCycle counts intervals in half-second ticks and needs at least one, a maximum not
-        /// below the minimum, a chance of 0 to 100 percent and a wave that lasts.
+        /// DesertCycle counts intervals in half-second ticks: a schedule needs at least one tick
+        /// between waves and a maximum not below the minimum.
         /// </summary>
         public void Validate()
         {
-            if (!(MinInterval >= 0.5 && MaxInterval >= MinInterval && ChancePercent >= 0 && ChancePercent <= 100 && Duration > 0 && StartDelay >= 0 && MaxInterval < 1e6 && StartDelay < 1e6))
+            if (!(Math.Round(MinInterval * 2.0) >= 1 && MaxInterval >= MinInterval))
                 throw new ArgumentException("Opcoes de calor do deserto invalidas.");
         }
     }
