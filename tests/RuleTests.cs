@@ -165,5 +165,31 @@ namespace BelteVo.Tests
             Assert.Equal(0.3, (double)TerrainDamage.Strength(TerrainAttack.Laser, F(0.1)), 6);
             Assert.Equal(2, (double)TerrainDamage.Strength(TerrainAttack.Drill, F(0.1)), 6);
         }
+
+        [Fact]
+        public void RootGridTrimsCornersWearsCellsAndCoversTheRest()
+        {
+            var grid = new RootTerrainGrid(4, 4, F(4), F(4), F(2));
+            Assert.Equal(12, grid.Count);
+            Assert.False(grid.Alive(0, 0));
+            Assert.Equal(0, grid.Damage(new Vec2(F(-0.5), F(0.5)), F(0.1), F(0.5)));
+            Assert.Equal(2, grid.Damage(new Vec2(F(-0.5), F(0.5)), F(0.1), F(0.5)) + grid.Damage(new Vec2(F(1.5), F(-0.5)), F(0.1), F(1)));
+            Assert.True(grid.Scarred(0, 1));
+            Assert.False(grid.Alive(grid.XAt(F(-2.5)), 1));
+            int cells = 0; foreach (var r in grid.Regions()) cells += r.Width * r.Height;
+            Assert.Equal(grid.Count, cells);
+        }
+
+        [Fact]
+        public void QuicksandContactCatchesFallsAndLetsJumpsGo()
+        {
+            var contact = new QuicksandContact();
+            Assert.False(contact.Update(F(0.5), Fix.Zero, F(1), F(-1), F(1.0 / 60), false, false));
+            Assert.True(contact.Update(F(0.3), Fix.Zero, F(1), F(-30), F(1.0 / 60), false, false));
+            Assert.True(contact.Update(F(0.2), Fix.Zero, F(1), F(5), F(1.0 / 60), false, false));
+            Assert.False(contact.Update(F(0.3), Fix.Zero, F(1), F(5), F(1.0 / 60), false, false));
+            Assert.False(contact.Update(F(0.05), Fix.Zero, F(1), F(1), F(1.0 / 60), false, false));
+            Assert.True(contact.Update(F(5), Fix.Zero, F(1), Fix.Zero, F(1.0 / 60), true, false));
+        }
     }
 }
