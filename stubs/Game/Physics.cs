@@ -215,7 +215,6 @@ public abstract class PhysicsShape : MonoUpdatable, IPhysicsCollider
     public PhysicsParent GetPhysicsParent() { return new PhysicsParent { fixTrans = GetComponent<FixTransform>(), monobehaviourCollider = this, instanceId = GetInstanceID() }; }
     public void SetGravityScale(Fix value) { Body.gravityScale = value; }
     public abstract bool OverlapPoint(Vec2 point);
-    public abstract Fix Distance(Vec2 point);
 
     /// <summary>Joins the physics world once.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -240,7 +239,6 @@ public class DPhysicsRoundedRect : PhysicsShape
     protected override void Rescale(Fix factor) { w *= factor; h *= factor; radius *= factor; }
     public RoundedRect GetRoundedRect() { return new RoundedRect { center = Body.position, right = Body.right, w = w, h = h, radius = radius }; }
     public override bool OverlapPoint(Vec2 point) { return GetRoundedRect().Distance(point) <= Fix.Zero; }
-    public override Fix Distance(Vec2 point) { return GetRoundedRect().Distance(point); }
     public void SetBounciness(Fix value) { bounciness = value; }
     public void UpdatePhysicsPositions() { DetPhysics.Get().Refresh(this); }
 
@@ -265,7 +263,6 @@ public class DPhysicsCircle : PhysicsShape
     [MethodImpl(MethodImplOptions.NoInlining)]
     public override void Initialize() { base.Initialize(); }
     public override bool OverlapPoint(Vec2 point) { return Vec2.Distance(point, Body.position) <= radius; }
-    public override Fix Distance(Vec2 point) { return Vec2.Distance(point, Body.position) - radius; }
 }
 
 public class DPhysicsBox : PhysicsShape
@@ -276,7 +273,6 @@ public class DPhysicsBox : PhysicsShape
     public Vec2 CalcExtents() { return extents * Scale; }
     private RoundedRect Rect => new RoundedRect { center = Body.position, right = Body.right, w = CalcExtents().x, h = CalcExtents().y };
     public override bool OverlapPoint(Vec2 point) { return Rect.Distance(point) <= Fix.Zero; }
-    public override Fix Distance(Vec2 point) { return Rect.Distance(point); }
     internal RoundedRect AsRoundedRect() { return Rect; }
 }
 
@@ -423,19 +419,24 @@ public class DetPhysics : MonoBehaviour
             PhysicsShape a = Shape(first.physicsParents[pair.id1]), b = Shape(second.physicsParents[pair.id2]);
             if (a == null || b == null || a == b) continue;
             RoundedRect target = second.colliders[pair.id2];
-            Vec2 probe = a.position;
-            if (kind != 1)
-            {
-                // The point of the first shape nearest to the second's centre stands for it.
-                Vec2 toward = target.center - probe;
-                Fix reach = -a.Distance(probe);
-                probe = Vec2.SqrMagnitude(toward) > Fix.Zero ? probe + toward / Vec2.Magnitude(toward) * Fix.Min(reach, Vec2.Magnitude(toward)) : probe;
-            }
-            Fix gap = target.Distance(probe) - (kind == 1 ? a.radius : Fix.Zero);
-            if (gap > Fix.Zero && !(kind != 1 && a.OverlapPoint(target.center))) continue;
+            bool touching = first.colliders[pair.id1] is Circle circle ? target.Distance(circle.center) <= circle.radius
+                : Overlap((RoundedRect)(object)first.colliders[pair.id1], target);
+            if (!touching) continue;
             if (collisionCount >= collisions.Length) Array.Resize(ref collisions, collisions.Length * 2);
             collisions[collisionCount++] = new Manifold { kind = kind, id1 = pair.id1, id2 = pair.id2, point = target.GetClosestPoint(a.position) };
         }
+    }
+
+    /// <summary>Separating axes of two rectangles grown by their corner radius.</summary>
+    private static bool Overlap(RoundedRect a, RoundedRect b)
+    {
+        foreach (Vec2 axis in new[] { a.right, a.up, b.right, b.up })
+        {
+            Fix reach = Fix.Abs(Vec2.Dot(a.right, axis)) * (a.w + a.radius) + Fix.Abs(Vec2.Dot(a.up, axis)) * (a.h + a.radius)
+                + Fix.Abs(Vec2.Dot(b.right, axis)) * (b.w + b.radius) + Fix.Abs(Vec2.Dot(b.up, axis)) * (b.h + b.radius);
+            if (Fix.Abs(Vec2.Dot(b.center - a.center, axis)) > reach) return false;
+        }
+        return true;
     }
 
     private void Report(Manifold m)
