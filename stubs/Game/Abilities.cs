@@ -11,6 +11,7 @@ public interface IPlatformAttachable { }
 public class Ability : MonoUpdatable, IPlayerIdHolder
 {
     public int playerId;
+    protected virtual void Awake() { Updater.RegisterUpdatable(this); }
     public int GetPlayerId() { return playerId; }
 }
 
@@ -188,8 +189,9 @@ public class MachoThrow2 : Ability
     public Boulder boulderPrefab;
     private Boulder boulder;
     public Boulder Thrown => boulder;
-    private void Awake()
+    protected override void Awake()
     {
+        base.Awake();
         physics = GetComponent<PlayerPhysics>();
         boulderPrefab = Prefabs.Boulder;
         var preview = new GameObject("boulderDummy");
@@ -228,8 +230,9 @@ public class Drill : Ability
 {
     public Vec2 drillOffset = new Vec2((Fix)1.2, Fix.Zero);
     private bool isDrilling;
+    /// <summary>A drill in use drills.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public override void UpdateSim(Fix SimDeltaTime) { }
+    public override void UpdateSim(Fix SimDeltaTime) { isDrilling = true; }
 }
 
 public class Dash : Ability { }

@@ -130,7 +130,7 @@ public class PlayerHandler
         o.AddComponent<PlayerBody>();
         PlayerPhysics physics = o.AddComponent<PlayerPhysics>();
         o.AddComponent<PlayerCollision>();
-        o.AddComponent<MachoThrow2>();
+        o.AddComponent<MachoThrow2>().playerId = player.Id;
         SlimeController slime = o.AddComponent<SlimeController>();
         slime.Spawn(player, physics, position);
         player.Slime = slime;
