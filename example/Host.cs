@@ -19,7 +19,7 @@ namespace Example
         public readonly List<string> Output = new List<string>();
         public float Time { get; private set; }
         private bool roundStarted;
-        private readonly Dictionary<int, Vec2> spawns = new Dictionary<int, Vec2>();
+        private readonly List<Vec2> spawns = new List<Vec2>();
 
         private void Print(string line) { Output.Add(line); Console.WriteLine(line); }
 
@@ -66,6 +66,7 @@ namespace Example
             catch (Exception e) { Console.WriteLine("Plug-in failed to load: " + e.GetBaseException().Message); }
             Console.WriteLine("Harmony patches of " + BelteVo.MelvolinPlugin.Guid + ": " + PatchedMethods().Count);
         }
+        // Kept apart so the map loader's assembly is only loaded when it is asked for.
         private static void LoadMapLoader() { Chainloader.Load(typeof(MapMaker.Plugin)); }
 
         /// <summary>The engine quits: every object is destroyed, the plug-ins' OnDestroy runs.</summary>
@@ -120,7 +121,7 @@ namespace Example
         {
             roundStarted = true;
             GameSessionHandler session = GameSessionHandler.instance;
-            session.SpawnPoints = spawns.OrderBy(s => s.Key).Select(s => s.Value).ToList();
+            session.SpawnPoints = spawns;
             session.SpawnPlayers();
         }
 
@@ -138,7 +139,7 @@ namespace Example
             switch (words[0])
             {
                 case "player":
-                    spawns[spawns.Count + 1] = new Vec2((Fix)Number(1), (Fix)Number(2));
+                    spawns.Add(new Vec2((Fix)Number(1), (Fix)Number(2)));
                     PlayerHandler.Get().PlayerList().Add(new Player { Id = spawns.Count });
                     return;
                 case "move":
