@@ -14,10 +14,14 @@ namespace BelteVo.Tests
         private static string DesertMap(params string[] platforms) { return MapJson(platforms).TrimEnd('}') + ",\"MelvolinDesert\":true}"; }
 
         [Fact]
-        public void QuicksandDrownsAfterTenSeconds()
+        public void QuicksandSlowsThePlayerMoreTheLongerAndDrownsAfterTenSeconds()
         {
             Host host = Map(DesertMap(Platform(null, 0, 0)), (20, -29));
-            host.Command("wait 9.8");
+            host.Command("move 1 1");
+            double first = (double)host.Player(1).Slime.playerPhysics.groundedSpeed;
+            host.Command("move 1 1");
+            Assert.InRange((double)host.Player(1).Slime.playerPhysics.groundedSpeed, 0.5, first - 0.2);
+            host.Command("wait 7.8");
             Assert.Contains("on=_MelvolinPlayerOnlyQuicksandSupport", host.Status(host.Player(1)));
             Assert.EndsWith("alive", host.Status(host.Player(1)));
             host.Command("wait 0.4");

@@ -189,6 +189,8 @@ public class MachoThrow2 : Ability
     public Boulder boulderPrefab;
     private Boulder boulder;
     public Boulder Thrown => boulder;
+    /// <summary>In the ability: from OnEnterAbility until the throw is fired.</summary>
+    public bool Aiming { get; private set; }
     protected override void Awake()
     {
         base.Awake();
@@ -201,7 +203,7 @@ public class MachoThrow2 : Ability
     }
     /// <summary>Entering the ability shows the boulder preview.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void OnEnterAbility() { boulderDummy.enabled = true; boulder = null; }
+    public void OnEnterAbility() { boulderDummy.enabled = true; boulder = null; Aiming = true; }
 
     /// <summary>Makes the boulder above the thrower, held.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -221,7 +223,7 @@ public class MachoThrow2 : Ability
             boulder = FixTransform.InstantiateFixed<Boulder>(boulderPrefab, physics.GetPlayerBody().position + new Vec2(Fix.Zero, (Fix)3L));
             boulder.GetComponent<DPhysicsRoundedRect>().ManualInit();
         }
-        boulderDummy.enabled = false;
+        boulderDummy.enabled = false; Aiming = false;
         boulder.Release(direction * (Fix)25L);
     }
 }

@@ -191,8 +191,8 @@ public class PhysicsBodyList<T>
 public abstract class PhysicsShape : MonoUpdatable, IPhysicsCollider
 {
     protected BoplBody body;
-    internal readonly List<ICollisionCallback> callbacks = new List<ICollisionCallback>();
-    internal bool registered;
+    [NonSerialized] internal readonly List<ICollisionCallback> callbacks = new List<ICollisionCallback>();
+    [NonSerialized] internal bool registered;
     public bool initHasBeenCalled;
     public Fix radius;
     private Fix scale = Fix.One;

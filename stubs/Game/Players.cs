@@ -77,17 +77,19 @@ public class PlayerPhysics : MonoUpdatable
     /// <summary>Grounded movement: input steers groundedSpeed, no input lets it keep the platform's
     /// slipperiness of itself, and the body is carried along the surface.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void Move(Vec2 inputVector, Fix simDeltaTime, bool moveAlongSurface)
+    public void Move(Vec2 inputVector, Fix simDeltaTime, bool moveAlongSurface) { Steer(inputVector, simDeltaTime, moveAlongSurface); }
+
+    /// <summary>Movement while the throw ability runs: the same grounded steering, not through Move.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void MachoMove(Vec2 inputVector, Fix simDeltaTime) { Steer(inputVector, simDeltaTime, true); }
+
+    private void Steer(Vec2 inputVector, Fix simDeltaTime, bool moveAlongSurface)
     {
         if (!IsGrounded()) return;
         if (inputVector.x != Fix.Zero) groundedSpeed = incrementTowards(groundedSpeed, inputVector.x * Speed, accel, simDeltaTime);
         else groundedSpeed *= attachedGround.platformType == PlatformType.ice ? IcePlatformSlipperyness01 : PlatformSlipperyness01;
         if (moveAlongSurface) MoveAlongCurrentPlatFormSwapIfBlocked(groundedSpeed * simDeltaTime);
     }
-
-    /// <summary>Movement while the throw ability runs: the same grounded steering.</summary>
-    [MethodImpl(MethodImplOptions.NoInlining)]
-    public void MachoMove(Vec2 inputVector, Fix simDeltaTime) { Move(inputVector, simDeltaTime, true); }
 
     /// <summary>Moves the held surface point along the outline; past the top's end the player falls off.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -135,11 +137,12 @@ public class PlayerPhysics : MonoUpdatable
     }
 
     /// <summary>One step of the player: grounded movement, or a fall with air steering that lands
-    /// on the first active rounded rect the body touches from above.</summary>
-    public void Step(Vec2 input, Fix dt)
+    /// on the first active rounded rect the body touches from above. In the throw ability the
+    /// ground is walked with MachoMove.</summary>
+    public void Step(Vec2 input, Fix dt, bool throwing = false)
     {
-        if (IsGrounded() && !attachedGround.DPhysicsShape().enabled) UnGround();
-        if (IsGrounded()) { Move(input, dt, true); return; }
+        if (IsGrounded() && !attachedGround.gameObject.activeInHierarchy) UnGround();
+        if (IsGrounded()) { if (throwing) MachoMove(input, dt); else Move(input, dt, true); return; }
         Vec2 v = body.selfImposedVelocity;
         Fix target = input.x * Speed;
         v.x = input.x != Fix.Zero ? incrementTowards(v.x, target, airAccel, dt) : v.x;
@@ -200,7 +203,7 @@ public class SlimeController : MonoUpdatable, IPlayerIdHolder
     {
         inputVector = player.InputVector();
         if (JumpRequested) { JumpRequested = false; playerPhysics.Jump(); }
-        playerPhysics.Step(inputVector, simDeltaTime);
+        playerPhysics.Step(inputVector, simDeltaTime, GetComponent<MachoThrow2>().Aiming);
         if (gameObject.activeInHierarchy) playerPhysics.LateUpdateSim();
     }
 }

@@ -3,6 +3,7 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
+using System.Reflection;
 using System.Runtime.CompilerServices;
 using BepInEx;
 using BoplFixedMath;
@@ -19,6 +20,9 @@ namespace MapMaker
             ShootRay.GrowGameObjectPrefab = Prefabs.GrowRay;
             ShootRay.StrinkGameObjectPrefab = Prefabs.ShrinkRay;
             Lua_stuff.LuaSpawner.Bind();
+            // MoonSharp, seeing Unity, reads its script assets through the assembly named UnityEngine,
+            // which forwards to the engine's core module in Unity; here the core module answers it.
+            AppDomain.CurrentDomain.AssemblyResolve += (sender, e) => new AssemblyName(e.Name).Name == "UnityEngine" ? typeof(GameObject).Assembly : null;
             Logger.LogInfo("Map loader ready.");
         }
 

@@ -13,7 +13,7 @@ namespace UnityEngine
     public class Object
     {
         private static int nextId;
-        private readonly int id = ++nextId;
+        [NonSerialized] private readonly int id = ++nextId;
         internal bool destroyed;
         public string name { get; set; } = "";
         public HideFlags hideFlags { get; set; }
@@ -267,6 +267,7 @@ namespace UnityEngine
             {
                 if (c is Transform || c.destroyed) continue;
                 var clone = (Component)MemberwiseCopy(c);
+                Unserialized(clone);
                 clone.destroyed = false;
                 if (clone is Behaviour b) { b.awoken = false; b.started = false; }
                 copy.Attach(clone);
@@ -280,6 +281,16 @@ namespace UnityEngine
                 part.activeSelfValue = child.gameObject.activeSelfValue;
             }
             return copy;
+        }
+
+        /// <summary>What the engine does not serialize is not copied: the copy's [NonSerialized] fields
+        /// (its instance id among them) start as a new instance's do.</summary>
+        private static void Unserialized(Component clone)
+        {
+            object fresh = null;
+            for (Type t = clone.GetType(); t != typeof(object); t = t.BaseType)
+                foreach (FieldInfo f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+                    if (f.IsNotSerialized) f.SetValue(clone, f.GetValue(fresh ??= Activator.CreateInstance(clone.GetType(), true)));
         }
 
         private static readonly MethodInfo memberwise = typeof(object).GetMethod("MemberwiseClone", BindingFlags.Instance | BindingFlags.NonPublic);

@@ -250,7 +250,11 @@ namespace UnityEngine
     public static class Resources
     {
         public static T[] FindObjectsOfTypeAll<T>() where T : Object { return StandIn.All().OfType<T>().ToArray(); }
+        /// <summary>The assets of a type under a Resources folder path: the stand-in ships none.</summary>
+        public static Object[] LoadAll(string path, Type systemTypeInstance) { return new Object[0]; }
     }
+
+    public class TextAsset : Object { public string text { get; } = ""; }
 
     public static class Debug
     {
