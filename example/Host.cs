@@ -20,6 +20,7 @@ namespace Example
         public float Time { get; private set; }
         private bool roundStarted;
         private readonly List<Vec2> spawns = new List<Vec2>();
+        private readonly Dictionary<int, Fix> facing = new Dictionary<int, Fix>();
 
         private void Print(string line) { Output.Add(line); Console.WriteLine(line); }
 
@@ -143,6 +144,7 @@ namespace Example
                     PlayerHandler.Get().PlayerList().Add(new Player { Id = spawns.Count });
                     return;
                 case "move":
+                    if (Number(1) != 0) facing[id] = Number(1) > 0 ? Fix.One : -Fix.One;
                     Player(id).Input = new Vec2((Fix)Number(1), Fix.Zero);
                     Run(Number(2));
                     Player(id).Input = Vec2.zero;
@@ -155,9 +157,42 @@ namespace Example
                     thrower.OnEnterAbility(); thrower.SpawnBoulder(); Frame();
                     thrower.Fire(new Vec2((Fix)0.6, (Fix)0.8)); Frame();
                     break;
+                case "ability":
+                    string name = string.Join(" ", words.Skip(1)).Trim('"');
+                    if (!UseAbility(id, name)) { Print("Unknown ability: " + name); return; }
+                    Frame();
+                    break;
                 default: Print("Unknown command: " + line); return;
             }
             foreach (Player p in PlayerHandler.Get().PlayerList()) Print(Status(p));
+        }
+
+        /// <summary>Player id uses the game's ability once, from where it stands, facing the way it last moved.</summary>
+        private bool UseAbility(int id, string name)
+        {
+            SlimeController slime = Player(id).Slime;
+            PlayerBody body = slime.GetComponent<PlayerBody>();
+            Vec2 at = body.position, ahead = new Vec2(facing.TryGetValue(id, out Fix x) ? x : Fix.One, Fix.Zero);
+            switch (name)
+            {
+                case "Spike": FixTransform.InstantiateFixed(Prefabs.Spike, at - body.up * slime.playerPhysics.radius + ahead * (Fix)1.5); break;
+                case "Drill": (slime.GetComponent<Drill>() ?? slime.gameObject.AddComponent<Drill>()).playerId = id; break;
+                case "Tesla coil":
+                    FixTransform.InstantiateFixed(Prefabs.SparkNode, at);
+                    FixTransform.InstantiateFixed(Prefabs.SparkNode, at + ahead * (Fix)4L);
+                    FixTransform.InstantiateFixed(Prefabs.Lightning, at + ahead * (Fix)2L);
+                    break;
+                case "Gust": case "Push":
+                    Shockwave wave = FixTransform.InstantiateFixed(name == "Gust" ? Prefabs.Gust : Prefabs.Push, at);
+                    wave.ActivateShockWave();
+                    UnityEngine.Object.Destroy(wave.gameObject);
+                    break;
+                case "Meteor": slime.gameObject.AddComponent<MeteorSmash>().Smash(); break;
+                case "Platform": (slime.GetComponent<ControlPlatform>() ?? slime.gameObject.AddComponent<ControlPlatform>()).playerId = id; break;
+                case "Grappling hook": FixTransform.InstantiateFixed(Prefabs.Hook, at + ahead).GetComponent<BoplBody>().velocity = ahead * (Fix)60L; break;
+                default: return false;
+            }
+            return true;
         }
 
         public string Status(Player p)

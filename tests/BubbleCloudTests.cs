@@ -45,6 +45,17 @@ namespace BelteVo.Tests
         }
 
         [Fact]
+        public void AGrapplingHookBurstsABubbleInsteadOfHookingIt()
+        {
+            Host host = Map(MapJson(Platform(null, 0, 0), Platform("bolha_rectangle", 20, 3)), (0, 2.3f));
+            host.Command("wait 0.2");
+            host.Command("ability \"Grappling hook\"");
+            host.Command("wait 0.5");
+            Assert.False(At(20, 3).GetComponent<BubblePlatform>().Clock.Collidable);
+            Assert.Null(UnityEngine.Object.FindObjectOfType<RopeHook>());
+        }
+
+        [Fact]
         public void ACloudWearsOutUnderAPlayer()
         {
             Host host = Map(MapJson(Platform("nuvem", 0, 0)), (0, 3));

@@ -31,6 +31,55 @@ namespace BelteVo.Tests
             Assert.InRange(sum, whole * 0.85, whole);
         }
 
+        [Theory]
+        [InlineData("ability Spike", "wait 0.3")]
+        [InlineData("ability Drill", "move 1 0.3")]
+        [InlineData("ability \"Tesla coil\"", "wait 0.3")]
+        public void SpikesDrillsAndLightningBreakACrateBesideThePlayer(string use, string then)
+        {
+            Host host = Map(MapJson(Platform(null, 0, 0, 1, 0, 30), Platform("madeira_caixote", 4, 3, 1, 0, 2)), (0, 3));
+            host.Command("wait 0.5");
+            Assert.Single(Object.FindObjectsOfType<WoodPlatform>());
+            host.Command(use);
+            host.Command(then);
+            Assert.True(Object.FindObjectsOfType<WoodPlatform>().Length >= 2);
+        }
+
+        [Fact]
+        public void AStompCarvesRoots()
+        {
+            Host host = Map(MapJson(Platform("raizes_rectangle", 0, 0)), (0, 8));
+            RootTerrain roots = Object.FindObjectOfType<RootTerrain>();
+            host.Command("wait 0.1");
+            int before = roots.Grid.Count;
+            host.Command("ability Meteor");
+            host.Command("wait 0.5");
+            Assert.InRange(roots.Grid.Count, 1, before - 1);
+            Assert.EndsWith("alive", host.Status(host.Player(1)));
+        }
+
+        private static Vec2 Roots(string use, string then)
+        {
+            Host host = Map(MapJson(Platform("raizes_rectangle", 0, 0)), (3, 8));
+            host.Command("wait 1");
+            host.Command(use);
+            host.Command(then);
+            return Object.FindObjectOfType<RootTerrain>().GetComponent<FixTransform>().position;
+        }
+
+        [Fact]
+        public void AGustPushesRootsAwayAndAPushLeavesThem()
+        {
+            Assert.True(Roots("ability Gust", "wait 0.5").x < (Fix)(-0.5));
+            Assert.Equal(Vec2.zero, Roots("ability Push", "wait 0.5"));
+        }
+
+        [Fact]
+        public void APlatformControlDrivesTheRootsUnderThePlayer()
+        {
+            Assert.True(Roots("ability Platform", "move 1 0.3").x > (Fix)1);
+        }
+
         [Fact]
         public void AnExplosionCarvesRootsAndRebuildsTheirCollision()
         {

@@ -25,6 +25,12 @@ public abstract class Colliding : MonoUpdatable, ICollisionCallback
         if (shape != null) { shape.Initialize(); shape.RegisterCollisionCallback(this); }
     }
     public virtual void OnCollide(CollisionInformation collision) { }
+    /// <summary>Seconds it lasts (a spike, spark node or lightning); zero lasts until something removes it.</summary>
+    public Fix lifetime;
+    public override void UpdateSim(Fix SimDeltaTime)
+    {
+        if (lifetime > Fix.Zero && (lifetime -= SimDeltaTime) <= Fix.Zero) Updater.DestroyFix(gameObject);
+    }
     protected static StickyRoundedRectangle Platform(CollisionInformation collision)
     {
         return collision.colliderPP.fixTrans == null ? null : collision.colliderPP.fixTrans.GetComponent<StickyRoundedRectangle>();
@@ -245,6 +251,17 @@ public class StretchableLightning : Colliding { }
 public class MeteorSmash : Ability
 {
     public GameObject smearPrefab;
+    protected override void Awake() { base.Awake(); smearPrefab = Prefabs.Smear.gameObject; }
+    /// <summary>The stomp: the player dives straight down.</summary>
+    public void Smash() { GetComponent<PlayerBody>().selfImposedVelocity = new Vec2(Fix.Zero, (Fix)(-60L)); }
+    /// <summary>Where the player lands the smear is spawned under its feet, and the stomp ends.</summary>
+    public override void UpdateSim(Fix SimDeltaTime)
+    {
+        PlayerPhysics physics = GetComponent<PlayerPhysics>();
+        if (!physics.IsGrounded()) return;
+        SpawnSmearEffect(physics.GetPlayerBody().position - physics.GetPlayerBody().up * physics.radius);
+        Destroy(this);
+    }
     /// <summary>The smear left where the stomp lands: an explosion.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void SpawnSmearEffect(Vec2 position)
@@ -304,6 +321,7 @@ public class RopeAttachment : MonoUpdatable, IPlatformAttachable
     public int topAttachment;
     public RopeBody rope;
     public StickyRoundedRectangle platform;
+    private void Awake() { Updater.RegisterUpdatable(this); }
     public RopeBody GetInitializedRopeBody() { return rope; }
     public StickyRoundedRectangle GetPlatformParent() { return platform; }
     public bool IsPlatformAttachment() { return platform != null; }

@@ -1,4 +1,5 @@
-// Stand-in for the game's prefabs: the ability objects, the thrown boulder, the scale and duplicator
+// Stand-in for the game's prefabs: the ability objects (spike, spark node, lightning, gust and
+// push waves, meteor smear, grappling hook among them), the thrown boulder, the scale and duplicator
 // rays, and the ability icons the Steam manager lists. Built once by the host, kept out of the scene.
 using BoplFixedMath;
 using UnityEngine;
@@ -16,6 +17,12 @@ public static class Prefabs
     public static DynamicAbilityPickup AbilityPickup;
     public static GameObject GrowRay, ShrinkRay;
     public static ShootDuplicator Duplicator;
+    public static SpikeAttack Spike;
+    public static SimpleSparkNode SparkNode;
+    public static StretchableLightning Lightning;
+    public static Shockwave Gust, Push;
+    public static Explosion Smear;
+    public static RopeHook Hook;
 
     private static GameObject Body(string name, Fix gravity)
     {
@@ -50,6 +57,19 @@ public static class Prefabs
         Smoke = Circle<SmokeGrenade>("Smoke", (Fix)0.4, Fix.One);
         BlackHole = Circle<BlackHole>("BlackHole", (Fix)1.5, Fix.Zero);
         AbilityPickup = Circle<DynamicAbilityPickup>("AbilityPickup", (Fix)0.8, Fix.One);
+        Spike = Circle<SpikeAttack>("Spike", Fix.One, Fix.Zero);
+        Spike.lifetime = (Fix)0.3;
+        SparkNode = Circle<SimpleSparkNode>("SparkNode", (Fix)1.5, Fix.Zero);
+        SparkNode.lifetime = Fix.One;
+        GameObject lightning = Body("Lightning", Fix.Zero);
+        lightning.AddComponent<DPhysicsBox>().extents = new Vec2((Fix)2L, (Fix)0.25);
+        Lightning = lightning.AddComponent<StretchableLightning>();
+        Lightning.lifetime = Fix.One;
+        lightning.SetActive(true);
+        Gust = Wave("Gust", true);
+        Push = Wave("Push", false);
+        Smear = Circle<Explosion>("MeteorSmear", (Fix)0.5, Fix.Zero);
+        Hook = Circle<RopeHook>("RopeHook", (Fix)0.3, Fix.Zero);
 
         GameObject boulder = Body("Boulder", Fix.One);
         DPhysicsRoundedRect shape = boulder.AddComponent<DPhysicsRoundedRect>();
@@ -78,6 +98,15 @@ public static class Prefabs
             var texture = new Texture2D(4, 4);
             steam.abilityIcons.sprites.Add(new NamedSprite { name = ability, associatedGameObject = o, sprite = Sprite.Create(texture, new Rect(0, 0, 4, 4), new Vector2(.5f, .5f)) });
         }
+    }
+
+    private static Shockwave Wave(string name, bool gust)
+    {
+        GameObject o = Body(name, Fix.Zero);
+        Shockwave wave = o.AddComponent<Shockwave>();
+        wave.isGustAbility = gust;
+        o.SetActive(true);
+        return wave;
     }
 
     private static GameObject Ray(string name, Fix multiplier)
