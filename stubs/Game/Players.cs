@@ -139,7 +139,7 @@ public class PlayerPhysics : MonoUpdatable
     /// <summary>One step of the player: grounded movement, or a fall with air steering that lands
     /// on the first active rounded rect the body touches from above. In the throw ability the
     /// ground is walked with MachoMove.</summary>
-    public void Step(Vec2 input, Fix dt, bool throwing = false)
+    public void Step(Vec2 input, Fix dt, bool throwing)
     {
         if (IsGrounded() && !attachedGround.gameObject.activeInHierarchy) UnGround();
         if (IsGrounded()) { if (throwing) MachoMove(input, dt); else Move(input, dt, true); return; }
