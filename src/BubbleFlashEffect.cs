@@ -25,7 +25,7 @@ namespace BelteVo
             }
             age += Time.deltaTime * Mathf.Max(0f, (float)GameTime.PlayerTimeScale);
             // The flash lasts 0.32 s of player-scaled time; at 0.16 s progress is 0.5, scale is
-            // radius times 1.0 and alpha 0.225.
+            // radius times 1.15 and alpha 0.225.
             float progress = age / 0.32f;
             // A renderer destroyed elsewhere ends the flash early instead of throwing.
             if (progress >= 1f || sprite == null)

@@ -39,13 +39,14 @@ public static class MelvolinSprites
    const int segments=48;
    var vertices=new Vector2[segments+1];
    var triangles=new ushort[segments*3];
-   // 0.49 rather than 0.5 keeps the edge vertices just inside the rect, since OverrideGeometry
-   // rejects vertices outside the sprite bounds.
-   float visibleRadius=(radius/source.pixelsPerUnit)*.49f;
+   // OverrideGeometry takes pixel positions inside the sprite rect, so the fan is centred on the
+   // rect. 0.49 rather than 0.5 keeps the edge vertices just inside it.
+   float visibleRadius=radius*.49f;
+   vertices[0]=new Vector2(source.rect.width*.5f,source.rect.height*.5f);
    for(int i=0;i<segments;i++)
    {
     float angle=i*Mathf.PI*2f/segments;
-    vertices[i+1]=new Vector2(Mathf.Cos(angle)*visibleRadius,Mathf.Sin(angle)*visibleRadius);
+    vertices[i+1]=vertices[0]+new Vector2(Mathf.Cos(angle)*visibleRadius,Mathf.Sin(angle)*visibleRadius);
     // Triangle fan around centre vertex 0. The modulo wraps the last triangle back to vertex 1,
     // which closes the circle. For example, with 48 segments, i=47 gives (0,48,1).
     triangles[i*3]=0;triangles[i*3+1]=(ushort)(i+1);triangles[i*3+2]=(ushort)((i+1)%segments+1);

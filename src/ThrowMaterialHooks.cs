@@ -14,6 +14,8 @@ namespace BelteVo
         public SurfaceKind Kind;
         public string Model;
         public Material OriginalPreviewMaterial;
+        public Sprite OriginalPreviewSprite;
+        public Color OriginalPreviewColor;
         public bool PreviewChanged;
         public MelvolinMapData.SurfaceOptions Options;
     }
@@ -49,8 +51,8 @@ namespace BelteVo
         }
 
         /// <summary>
-        /// Runs on every entry: the previous preview material is restored and the selection cleared
-        /// before a new choice, so an airborne throw stays plain.
+        /// Runs on every entry: the previous preview material, sprite and color are restored and the
+        /// selection cleared before a new choice, so an airborne throw stays plain.
         /// </summary>
         public static void EnterPostfix(MachoThrow2 __instance)
         {
@@ -60,6 +62,8 @@ namespace BelteVo
             if (selection.PreviewChanged && renderer != null)
             {
                 renderer.sharedMaterial = selection.OriginalPreviewMaterial;
+                renderer.sprite = selection.OriginalPreviewSprite;
+                renderer.color = selection.OriginalPreviewColor;
             }
             selection.PreviewChanged = false;
             selection.Active = false;
@@ -89,9 +93,11 @@ namespace BelteVo
             selection.Options = surface.Options;
             if (renderer != null)
             {
-                // The original material is saved before it is replaced so the next entry can
-                // restore it.
+                // The original material, sprite and color are saved before they are replaced so
+                // the next entry can restore them.
                 selection.OriginalPreviewMaterial = renderer.sharedMaterial;
+                selection.OriginalPreviewSprite = renderer.sprite;
+                selection.OriginalPreviewColor = renderer.color;
                 selection.PreviewChanged = true;
                 renderer.sprite = MelvolinSprites.Ball(selection.Kind);
                 renderer.color = Color.white;

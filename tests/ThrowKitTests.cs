@@ -9,11 +9,12 @@ namespace BelteVo.Tests
 {
     public class ThrowKitTests
     {
-        private static Boulder Throw(string preset)
+        private static Boulder Throw(string preset, params string[] then)
         {
             Host host = Map(MapJson(Platform(preset, 0, 0, 2, 0, 14)), (0, 8.2f));
-            host.Command("wait 0.3");
+            host.Command("wait 1");
             host.Command("throw");
+            foreach (string line in then) host.Command(line);
             return host.Player(1).Slime.GetComponent<MachoThrow2>().Thrown;
         }
 
@@ -28,6 +29,12 @@ namespace BelteVo.Tests
             Boulder plain = Throw(null);
             Assert.Null(plain.GetComponent<MelvolinSurface>());
             Assert.Null(plain.GetComponent<MaterialBall>());
+            Sprite wood = Throw("madeira_tabua").GetComponent<SpriteRenderer>().sprite;
+            Assert.Same(MelvolinSprites.Ball(SurfaceKind.Wood), wood);
+            Assert.True(wood.vertices[0] == Vector2.zero);
+            Assert.Null(Throw("areia_rectangle", "jump", "throw").GetComponent<MelvolinSurface>());
+            SpriteRenderer preview = (SpriteRenderer)typeof(MachoThrow2).GetField("boulderDummy", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(Object.FindObjectOfType<MachoThrow2>());
+            Assert.NotSame(MelvolinSprites.Ball(SurfaceKind.Sand), preview.sprite);
         }
 
         private static int Spawned(bool enabled)

@@ -82,7 +82,14 @@ namespace UnityEngine
         public float pixelsPerUnit { get; private set; }
         public Vector2[] vertices { get; private set; }
         public ushort[] triangles { get; private set; }
-        public void OverrideGeometry(Vector2[] vertices, ushort[] triangles) { this.vertices = vertices; this.triangles = triangles; }
+        /// <summary>Takes pixel positions inside the rect; vertices gives them back in units around the pivot.</summary>
+        public void OverrideGeometry(Vector2[] vertices, ushort[] triangles)
+        {
+            if (vertices.Any(v => v.x < 0 || v.y < 0 || v.x > rect.width || v.y > rect.height))
+                throw new ArgumentException("Sprite.OverrideGeometry: a vertex lies outside the sprite rect");
+            this.vertices = vertices.Select(v => new Vector2((v.x - pivot.x * rect.width) / pixelsPerUnit, (v.y - pivot.y * rect.height) / pixelsPerUnit)).ToArray();
+            this.triangles = triangles;
+        }
         public Bounds bounds => new Bounds(new Vector3((0.5f - pivot.x) * rect.width / pixelsPerUnit, (0.5f - pivot.y) * rect.height / pixelsPerUnit), new Vector3(rect.width / pixelsPerUnit, rect.height / pixelsPerUnit, 0));
 
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit = 100f, uint extrude = 0, SpriteMeshType meshType = SpriteMeshType.Tight)
