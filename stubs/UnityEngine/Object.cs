@@ -290,7 +290,7 @@ namespace UnityEngine
             object fresh = null;
             for (Type t = clone.GetType(); t != typeof(object); t = t.BaseType)
                 foreach (FieldInfo f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
-                    if (f.IsNotSerialized) f.SetValue(clone, f.GetValue(fresh ??= Activator.CreateInstance(clone.GetType(), true)));
+                    if (f.IsDefined(typeof(NonSerializedAttribute), false)) f.SetValue(clone, f.GetValue(fresh ??= Activator.CreateInstance(clone.GetType(), true)));
         }
 
         private static readonly MethodInfo memberwise = typeof(object).GetMethod("MemberwiseClone", BindingFlags.Instance | BindingFlags.NonPublic);
