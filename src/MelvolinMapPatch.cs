@@ -21,10 +21,10 @@ namespace BelteVo
         /// Lookup is case-insensitive, so a saved preset name that differs from a key only in
         /// letter case still finds its model.
         /// </summary>
-        static readonly Dictionary<string, BelteVoel> Models = CreateModels();
-        static Dictionary<string, BelteVoel> CreateModels()
+        static readonly Dictionary<string, SurfaceModel> Models = CreateModels();
+        static Dictionary<string, SurfaceModel> CreateModels()
         {
-            Dictionary<string, BelteVoel> d = new Dictionary<string, BelteVoel>(StringComparer.OrdinalIgnoreCase);
+            Dictionary<string, SurfaceModel> d = new Dictionary<string, SurfaceModel>(StringComparer.OrdinalIgnoreCase);
             // The order of this array sets the SurfaceKind of each family: the index is cast
             // straight to the enum, so reordering it gives every standard model a different
             // surface.
@@ -34,30 +34,30 @@ namespace BelteVo
                 string k = standard[i];
                 // A circle has an almost-zero core of 0.002 and a radius of 4.5, so its whole
                 // extent comes from the rounded edge.
-                d.Add(k + "_circle", new BelteVoel(k + "_circle", 0.002D, 0.002D, 4.5D, (SurfaceKind)i));
-                d.Add(k + "_rectangle", new BelteVoel(k + "_rectangle", 6.96D, 2.80375D, 0.04D, (SurfaceKind)i));
-                d.Add(k + "_square", new BelteVoel(k + "_square", 5.96D, 5.96D, 0.04D, (SurfaceKind)i));
-                d.Add(k + "_rounded_square", new BelteVoel(k + "_rounded_square", 4.65D, 4.65D, 1.35D, (SurfaceKind)i));
+                d.Add(k + "_circle", new SurfaceModel(k + "_circle", 0.002D, 0.002D, 4.5D, (SurfaceKind)i));
+                d.Add(k + "_rectangle", new SurfaceModel(k + "_rectangle", 6.96D, 2.80375D, 0.04D, (SurfaceKind)i));
+                d.Add(k + "_square", new SurfaceModel(k + "_square", 5.96D, 5.96D, 0.04D, (SurfaceKind)i));
+                d.Add(k + "_rounded_square", new SurfaceModel(k + "_rounded_square", 4.65D, 4.65D, 1.35D, (SurfaceKind)i));
             }
             // This overwrites the generic bubble rectangle and square made in the loop, so these
             // two keys must stay after the loop.
-            d["bolha_rectangle"] = new BelteVoel("bolha_rectangle", 6.2D, 2D, 0.8D, SurfaceKind.Bubble);
-            d["bolha_square"] = new BelteVoel("bolha_square", 5.85D, 5.85D, 0.15D, SurfaceKind.Bubble);
-            d["madeira_caixote"] = new BelteVoel("madeira_caixote", 2.92D, 2.92D, 0.08D, SurfaceKind.Wood);
-            d["madeira_tabua"] = new BelteVoel("madeira_tabua", 6.96D, 0.56D, 0.04D, SurfaceKind.Wood);
-            d["nuvem"] = new BelteVoel("nuvem", 4.85D, 0.65D, 1.15D, SurfaceKind.Cloud);
-            d["raizes_circle"] = new BelteVoel("raizes_circle", 0.002D, 0.002D, 4.2D, SurfaceKind.RootGrass);
-            d["raizes_square"] = new BelteVoel("raizes_square", 3.75D, 3.75D, 0.25D, SurfaceKind.RootGrass);
-            d["raizes_rounded_square"] = new BelteVoel("raizes_rounded_square", 3.00D, 3.00D, 1.00D, SurfaceKind.RootGrass);
-            d["raizes_rectangle"] = new BelteVoel("raizes_rectangle", 6.00D, 1.65D, 0.80D, SurfaceKind.RootGrass);
+            d["bolha_rectangle"] = new SurfaceModel("bolha_rectangle", 6.2D, 2D, 0.8D, SurfaceKind.Bubble);
+            d["bolha_square"] = new SurfaceModel("bolha_square", 5.85D, 5.85D, 0.15D, SurfaceKind.Bubble);
+            d["madeira_caixote"] = new SurfaceModel("madeira_caixote", 2.92D, 2.92D, 0.08D, SurfaceKind.Wood);
+            d["madeira_tabua"] = new SurfaceModel("madeira_tabua", 6.96D, 0.56D, 0.04D, SurfaceKind.Wood);
+            d["nuvem"] = new SurfaceModel("nuvem", 4.85D, 0.65D, 1.15D, SurfaceKind.Cloud);
+            d["raizes_circle"] = new SurfaceModel("raizes_circle", 0.002D, 0.002D, 4.2D, SurfaceKind.RootGrass);
+            d["raizes_square"] = new SurfaceModel("raizes_square", 3.75D, 3.75D, 0.25D, SurfaceKind.RootGrass);
+            d["raizes_rounded_square"] = new SurfaceModel("raizes_rounded_square", 3.00D, 3.00D, 1.00D, SurfaceKind.RootGrass);
+            d["raizes_rectangle"] = new SurfaceModel("raizes_rectangle", 6.00D, 1.65D, 0.80D, SurfaceKind.RootGrass);
             return d;
         }
 
-        public static BelteVoel FindModel(string name)
+        public static SurfaceModel FindModel(string name)
         {
             // Names pass through WoodRules.CanonicalModel before lookup. If that returns null, or
             // the name is unknown, the result is null rather than an exception.
-            name = WoodRules.CanonicalModel(name); BelteVoel d; return name != null && Models.TryGetValue(name, out d) ? d : null;
+            name = WoodRules.CanonicalModel(name); SurfaceModel d; return name != null && Models.TryGetValue(name, out d) ? d : null;
         }
 
         static double Number(IDictionary<string, object> map, string key, double fallback)
@@ -126,7 +126,7 @@ namespace BelteVo
                     object name;
                     if (preset == null || !preset.TryGetValue("PresetPlatformName", out name))
                         continue;
-                    BelteVoel model = FindModel(Convert.ToString(name, CultureInfo.InvariantCulture));
+                    SurfaceModel model = FindModel(Convert.ToString(name, CultureInfo.InvariantCulture));
                     if (model == null)
                         continue;
                     object transformObject;
@@ -291,7 +291,7 @@ namespace BelteVo
 
         public static StickyRoundedRectangle Spawn(string model, Vec2 position, BoplFixedMath.Fix rotation = default, Sprite piece = null, bool leaf = false, BoplFixedMath.Fix width = default, BoplFixedMath.Fix height = default)
         {
-            BelteVoel definition = FindModel(model); if (definition == null) throw new ArgumentException("Modelo desconhecido: " + model);
+            SurfaceModel definition = FindModel(model); if (definition == null) throw new ArgumentException("Modelo desconhecido: " + model);
             // O cerne da forma canonica nao depende da escala do preset.
             // largura e altura salvas pela UI sao o tamanho total final.
             BoplFixedMath.Fix shapeRadius = piece == null ? (BoplFixedMath.Fix)definition.Radius : (BoplFixedMath.Fix)0.025D;
@@ -305,9 +305,9 @@ namespace BelteVo
         }
     }
 
-    public sealed class BelteVoel
+    public sealed class SurfaceModel
     {
         public string Name; public double Width; public double Height; public double Radius; public SurfaceKind Kind;
-        public BelteVoel(string name,double width,double height,double radius,SurfaceKind kind){Name=name;Width=width;Height=height;Radius=radius;Kind=kind;}
+        public SurfaceModel(string name,double width,double height,double radius,SurfaceKind kind){Name=name;Width=width;Height=height;Radius=radius;Kind=kind;}
     }
 }

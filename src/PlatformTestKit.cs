@@ -66,7 +66,7 @@ namespace BelteVo
         /// </summary>
         static void SpawnFree(string name, Vec2 point)
         {
-            BelteVoel model = MelvolinMapPatch.FindModel(name);
+            SurfaceModel model = MelvolinMapPatch.FindModel(name);
             Fix halfWidth = (Fix)(model.Width + model.Radius);
             Fix halfHeight = (Fix)(model.Height + model.Radius);
             for (int attempt = 0; attempt < 12; attempt++)

@@ -8,7 +8,7 @@ namespace BelteVo
     /// </summary>
     public sealed class SurfaceDefinition
     {
-        public BelteVoel Model;
+        public SurfaceModel Model;
         public double X;
         public double Y;
         public double Scale;
