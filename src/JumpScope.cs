@@ -1,0 +1,8 @@
+namespace BelteVo
+{
+    public sealed class JumpScope
+    {
+        public BoplFixedMath.Fix Strength;
+        public bool Restored;
+    }
+}
