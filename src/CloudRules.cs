@@ -19,12 +19,12 @@ public sealed class CloudTravel {
         if (NeedsDirection||dt<=BoplFixedMath.Fix.Zero) return;
         // One large step can cross several phases; the guard caps the passes at 8.
         for (int guard=0;guard<8&&dt>BoplFixedMath.Fix.Zero&&!NeedsDirection;guard++) {
-            BoplFixedMath.Fix duration=Phase==0||Phase==CloudTravelPhase.Returning?LegSeconds:(BoplFixedMath.Fix)0.4;
+            BoplFixedMath.Fix duration=Phase==CloudTravelPhase.Outward||Phase==CloudTravelPhase.Returning?LegSeconds:(BoplFixedMath.Fix)0.4;
             BoplFixedMath.Fix sample=BoplFixedMath.Fix.Min(dt,duration-Age);Age+=sample;dt-=sample;
-            if (Phase==0) Offset+=(BoplFixedMath.Fix)Direction*Speed*sample;
+            if (Phase==CloudTravelPhase.Outward) Offset+=(BoplFixedMath.Fix)Direction*Speed*sample;
             if (Phase==CloudTravelPhase.Returning) Offset-=(BoplFixedMath.Fix)Direction*Speed*sample;
             if (Age<duration) break; Age=BoplFixedMath.Fix.Zero;
-            if (Phase==0) Phase=CloudTravelPhase.TurnPause; else if (Phase==CloudTravelPhase.TurnPause) Phase=CloudTravelPhase.Returning;
+            if (Phase==CloudTravelPhase.Outward) Phase=CloudTravelPhase.TurnPause; else if (Phase==CloudTravelPhase.TurnPause) Phase=CloudTravelPhase.Returning;
             else if (Phase==CloudTravelPhase.Returning) { Offset=BoplFixedMath.Fix.Zero; Phase=CloudTravelPhase.HomePause; } else NeedsDirection=true;
         }
     }

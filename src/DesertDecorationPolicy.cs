@@ -23,7 +23,7 @@ namespace BelteVo {
         public static int Art(Random random,bool quicksand) { return Art(random,quicksand,1); }
         public static int Art(Random random,bool quicksand,int platformCount) { return Art(random, quicksand, platformCount, true); }
         public static int Art(Random random,bool quicksand,int platformCount,bool desert) {
-            int roll=random.Next(100), big=quicksand?25:desert?(platformCount==PlatformSlots?50:60):(platformCount==PlatformSlots?85:FloorCount), flat=quicksand?60:5;
+            int roll=random.Next(100), big=quicksand?25:desert?(platformCount==PlatformSlots?50:60):(platformCount==PlatformSlots?85:10), flat=quicksand?60:5;
             // Returns a group base (8 big, 4 flat, 0 other) plus a variant 0 to 3, e.g. quicksand
             // with a roll of 30 gives 4 plus the variant.
             return (roll<big?8:roll<big+flat?4:0)+random.Next(4);

@@ -19,8 +19,8 @@ namespace BelteVo
         private bool ownsOffscreen;
         private bool previousOffscreen;
         private bool topOrigin;
-        private readonly float[] sourceU = new float[128];
-        private readonly float[] sourceV = new float[128];
+        private readonly float[] sourceU = new float[HeatMiragePolicy.Bands];
+        private readonly float[] sourceV = new float[HeatMiragePolicy.Bands];
         private float lastTime = -100f;
         private float lastStrength = -1f;
         private int renderedFrame = -10;
@@ -184,12 +184,12 @@ namespace BelteVo
                 )
             )
             {
-                // The 128 strip offsets are only rebuilt when time or strength has changed enough,
+                // The strip offsets are only rebuilt when time or strength has changed enough,
                 // which saves three shadow samples per strip.
-                for (int i = 0; i < 128; i++)
+                for (int i = 0; i < HeatMiragePolicy.Bands; i++)
                 {
                     // v runs from the top down: strip 0 gives v = 1 - 0.5/128 ≈ 0.996.
-                    float v = 1f - (i + .5f) / 128f;
+                    float v = 1f - (i + .5f) / HeatMiragePolicy.Bands;
                     float exposure = (
                         Owner.Exposure(.2f, v)
                         + Owner.Exposure(.5f, v)
@@ -241,9 +241,9 @@ namespace BelteVo
                         false
                     );
 
-                    for (int i = 0; i < 128; i++)
+                    for (int i = 0; i < HeatMiragePolicy.Bands; i++)
                     {
-                        float v = 1f - (i + .5f) / 128f;
+                        float v = 1f - (i + .5f) / HeatMiragePolicy.Bands;
                         // Strips near the top and bottom edges are left unshifted, so no clamped
                         // edge pixels are pulled into view.
                         if (v < .06f || v > .94f)
@@ -264,7 +264,7 @@ namespace BelteVo
                                 HeatCaptureOrientation.Start(sourceV[i], topOrigin),
                                 1f,
                                 HeatCaptureOrientation.Height(
-                                    1f / 128f,
+                                    1f / HeatMiragePolicy.Bands,
                                     topOrigin
                                 )
                             ),

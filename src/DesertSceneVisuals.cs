@@ -19,7 +19,7 @@ namespace BelteVo
         private readonly List<Renderer> hidden = new List<Renderer>();
         private readonly List<Behaviour> disabled = new List<Behaviour>();
         private Texture2D overlay;
-        private readonly Color32[] pixels = new Color32[36 * 64];
+        private readonly Color32[] pixels = new Color32[DesertLighting.Rows * DesertLighting.Columns];
         private Sprite sprite;
         private SpriteRenderer sky;
         private MeshRenderer ground;
@@ -71,7 +71,7 @@ namespace BelteVo
             ground.sortingLayerName = "Player"; ground.sortingOrder = 32000;
             decorations = SandDecorations.Floor(groundObject.transform, groundObject.layer);
             mesh = new Mesh { name = "MELVOLIN non-colliding quicksand overlay" }; mesh.MarkDynamic(); groundObject.AddComponent<MeshFilter>().sharedMesh = mesh;
-            overlay = new Texture2D(64, 36, TextureFormat.RGBA32, false) { filterMode = FilterMode.Bilinear, wrapMode = TextureWrapMode.Clamp };
+            overlay = new Texture2D(DesertLighting.Columns, DesertLighting.Rows, TextureFormat.RGBA32, false) { filterMode = FilterMode.Bilinear, wrapMode = TextureWrapMode.Clamp };
             heat = cam.gameObject.AddComponent<DesertHeatEffect>();
             heat.Bind(cam, owner); heat.enabled = false;
             HideNativeBackdrop();
@@ -135,10 +135,10 @@ namespace BelteVo
             float age = owner.HeatTime; if (Mathf.Abs(age - visualAge) < .055f && visualAge >= 0f) { return; } visualAge = age; BuildGround(cam, (float)floor, age);
             decorations.SynchronizeFloor((float)SceneBounds.BlastZone_XMin, (float)SceneBounds.BlastZone_XMax, (float)floor);
             float heatStrength = owner.HeatIntensity;
-            for (int row = 0; row < 36; row++)
-                for (int column = 0; column < 64; column++)
+            for (int row = 0; row < DesertLighting.Rows; row++)
+                for (int column = 0; column < DesertLighting.Columns; column++)
                 {
-                    float u = (column + .5f) / 64f, depth = (row + .5f) / 36f;
+                    float u = (column + .5f) / DesertLighting.Columns, depth = (row + .5f) / DesertLighting.Rows;
                     float exposure = owner.Exposure(u, depth);
                     float heatLight = exposure * (.022f + heatStrength * .045f);
                     float shadow = (1f - exposure) * .090f;
@@ -148,7 +148,7 @@ namespace BelteVo
                     // clear so there is no division by zero. At most alpha is .067, reached with
                     // exposure 1 and strength 1.
                     Color blend = alpha > 0 ? (colour * heatLight + night * shadow) / alpha : Color.clear; blend.a = alpha;
-                    pixels[row * 64 + column] = blend;
+                    pixels[row * DesertLighting.Columns + column] = blend;
                 }
             overlay.SetPixels32(pixels); overlay.Apply(false, false);
         }

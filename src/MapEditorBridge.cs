@@ -59,7 +59,7 @@ public sealed class MapAbilityRuntime
    var abilities=new List<GameObject>(player.Abilities);var icons=new List<Sprite>(player.AbilityIcons);
    for(int s=0;s<3;s++)
    {
-    string key=spec.Get(s);if(key=="keep")continue;
+    string key=spec.Get(s);if(key==MelvolinMapData.AbilityCatalog.Keep)continue;
     // Missing slots below s are padded with the Random ability, and icons are padded to the same
     // length.
     while(abilities.Count<=s){var random=Resolve("Random");abilities.Add(random.associatedGameObject);icons.Add(random.sprite);}

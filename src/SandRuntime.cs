@@ -130,10 +130,10 @@ namespace BelteVo {
         public static SandDecorations Platform(StickyRoundedRectangle platform) {
             Vec2 center = platform.DPhysicsShape().GetRoundedRect().Pos();
             MelvolinSurface surface = platform.GetComponent<MelvolinSurface>();
-            return new SandDecorations(platform.transform, 2, DesertDecorationPolicy.Seed((float)center.x, (float)center.y), false, platform.gameObject.layer, surface != null ? surface.DecorationTest : null);
+            return new SandDecorations(platform.transform, DesertDecorationPolicy.PlatformSlots, DesertDecorationPolicy.Seed((float)center.x, (float)center.y), false, platform.gameObject.layer, surface != null ? surface.DecorationTest : null);
         }
         public static SandDecorations Floor(Transform parent, int layer) {
-            SandDecorations decorations = new SandDecorations(parent, 10, 0x51A790, true, layer);
+            SandDecorations decorations = new SandDecorations(parent, DesertDecorationPolicy.FloorCount, 0x51A790, true, layer);
             foreach (StickyRoundedRectangle platform in UnityEngine.Object.FindObjectsOfType<StickyRoundedRectangle>())
                 if (platform != null && !platform.IsDestroyed && platform.GetSpriteRenderer() != null) { decorations.floorReference = platform.GetSpriteRenderer(); break; }
             return decorations;
