@@ -433,7 +433,7 @@ namespace BelteVo
             // Example: extents 3 and 1, radius 1 give (3 + 1 + 4) * 1.5 = 12 units of reach.
             BoplFixedMath.Fix reach = (BoplFixedMath.Fix.Max(extents.x, extents.y) + collider.radius + (BoplFixedMath.Fix)4L) * (BoplFixedMath.Fix)1.5;
             MelvolinMapData.SurfaceOptions popSettings = SurfaceTuning.Get(platform);
-            PlatformPhysics.RadialBurst(platform.GetGroundBody().position, reach, new BoplFixedMath.Fix?((BoplFixedMath.Fix)(popSettings == null ? 1.0 : popSettings.BubblePush)));
+            PlatformPhysics.RadialBurst(platform.GetGroundBody().position, reach, (BoplFixedMath.Fix)(popSettings == null ? 1.0 : popSettings.BubblePush));
             Vec2 center = collider.GetRoundedRect().Pos();
             Vector3 visualCenter = new Vector3((float)center.x, (float)center.y, 0f);
             // Each effect is guarded separately so a failing visual or sound does not stop the

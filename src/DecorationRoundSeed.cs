@@ -29,9 +29,9 @@ public static class DecorationRoundSeed {
     /// </summary>
     public static int Mix(uint seed, int salt) {
         unchecked {
-            int n = (int)seed ^ (salt + unchecked((int)0x9e3779b9));
-            n = (n ^ (int)((uint)n >> 16)) * unchecked((int)0x7feb352d);
-            n = (n ^ (int)((uint)n >> 15)) * unchecked((int)0x846ca68b);
+            int n = (int)seed ^ (salt + (int)0x9e3779b9);
+            n = (n ^ (int)((uint)n >> 16)) * 0x7feb352d;
+            n = (n ^ (int)((uint)n >> 15)) * (int)0x846ca68b;
             return n ^ (int)((uint)n >> 16);
         }
     }

@@ -82,13 +82,12 @@ namespace BelteVo
 
         public float Exposure(float u, float v)
         {
-            float normalized = DesertShadow.Exposure(
+            return DesertShadow.Exposure(
                 shadowTop,
                 u,
                 Mathf.Lerp(bottom, top, v),
                 Mathf.Max(.8f, (top - bottom) * .045f)
             );
-            return normalized;
         }
 
         /// <summary>

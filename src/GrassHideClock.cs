@@ -5,8 +5,7 @@ namespace BelteVo {
     /// visibility is state rather than native tile distance, so the effect must
     /// carry that hidden state itself.
     public sealed class GrassHideClock {
-        Fix time;
-        public Fix Time { get { return time; } private set { time = value; } }
+        public Fix Time { get; private set; }
         /// <summary>
         /// Hidden fully at 4.1 seconds; Tick caps Time there.
         /// </summary>

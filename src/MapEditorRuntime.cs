@@ -199,7 +199,7 @@ namespace BelteVo
                         // get the event gravity after release.
                         BoplFixedMath.Fix gravity = held || expiry.Spec.Type == "ability" ? BoplFixedMath.Fix.Zero : expiry.Gravity;
                         expiry.Body.gravityScale = gravity;
-                        IPhysicsCollider collider = ((Component)expiry.Body).GetComponent<IPhysicsCollider>();
+                        IPhysicsCollider collider = expiry.Body.GetComponent<IPhysicsCollider>();
                         // SetGravityScale is looked up by reflection, so collider types without it
                         // simply keep their own scale.
                         var method = collider == null ? null : collider.GetType().GetMethod("SetGravityScale", new[] { typeof(BoplFixedMath.Fix) });
@@ -276,7 +276,7 @@ namespace BelteVo
             if (age >= nextMagnetScan)
             {
                 magnetBodies = FindObjectsOfType<BoplBody>();
-                nextMagnetScan = age + (BoplFixedMath.Fix)(1d / 4d);
+                nextMagnetScan = age + (BoplFixedMath.Fix)0.25;
             }
             Vec2 center = new Vec2((BoplFixedMath.Fix)effect.Spec.X, (BoplFixedMath.Fix)effect.Spec.Y);
             BoplFixedMath.Fix radius = (BoplFixedMath.Fix)(effect.Spec.Radius * effect.Spec.Scale);

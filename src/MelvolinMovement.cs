@@ -163,7 +163,6 @@ namespace BelteVo
             // Cloud contact safety can veto the attach before any state is captured.
             if (!CloudContactSafety.AllowAttach(__instance, wall, location))
                 return false;
-            __state = null;
             MelvolinSurface surface = Surface(wall);
             if (surface != null && surface.Kind == SurfaceKind.Bubble)
             {

@@ -134,8 +134,7 @@ namespace BelteVo
             FixTransform transform = __instance.GetComponent<FixTransform>();
             if (transform != null)
             {
-                Vec2 wallPosition = transform.position;
-                RootTerrain.Area(wallPosition, ExplosionRadius(__instance), stamp.Attack, __instance.GetInstanceID(), GameTime.FixedTimeStep);
+                RootTerrain.Area(transform.position, ExplosionRadius(__instance), stamp.Attack, __instance.GetInstanceID(), GameTime.FixedTimeStep);
             }
         }
 
