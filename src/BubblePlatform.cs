@@ -227,20 +227,20 @@ namespace BelteVo
                     {
                         return;
                     }
-                    StickyRoundedRectangle stProperty = __result.pp.fixTrans.GetComponent<StickyRoundedRectangle>();
-                    BubblePlatform bp = stProperty == null ? null : stProperty.GetComponent<BubblePlatform>();
+                    StickyRoundedRectangle hitPlatform = __result.pp.fixTrans.GetComponent<StickyRoundedRectangle>();
+                    BubblePlatform hitBubble = hitPlatform == null ? null : hitPlatform.GetComponent<BubblePlatform>();
                     // Stops at a non-bubble or at a bubble face that can be attached and faces the
                     // ray (dot product at most zero).
-                    if (bp == null || (CanAttach(stProperty, __result.nearPos) && Vec2.Dot(dir, stProperty.currentNormal(__result.nearPos)) <= BoplFixedMath.Fix.Zero))
+                    if (hitBubble == null || (CanAttach(hitPlatform, __result.nearPos) && Vec2.Dot(dir, hitPlatform.currentNormal(__result.nearPos)) <= BoplFixedMath.Fix.Zero))
                     {
                         break;
                     }
-                    if (bp.collider == null)
+                    if (hitBubble.collider == null)
                     {
                         return;
                     }
-                    ignored.Add(bp.collider);
-                    bp.collider.enabled = false;
+                    ignored.Add(hitBubble.collider);
+                    hitBubble.collider.enabled = false;
                     __result = DetPhysics.Get().RaycastToClosestRoundedRect(pos, dir, speed);
                 }
             }

@@ -30,17 +30,17 @@ namespace BelteVo
                 {
                     for (int column = 0; column < columns; column++)
                     {
-                        float left0 = Mathf.Lerp(left, right, column / (float)columns);
-                        float right0 = Mathf.Lerp(left, right, (column + 1) / (float)columns);
-                        float bottom0 = Mathf.Lerp(bottom, surface, row / (float)rows);
-                        float top0 = Mathf.Lerp(bottom, surface, (row + 1) / (float)rows);
+                        float cellLeft = Mathf.Lerp(left, right, column / (float)columns);
+                        float cellRight = Mathf.Lerp(left, right, (column + 1) / (float)columns);
+                        float cellBottom = Mathf.Lerp(bottom, surface, row / (float)rows);
+                        float cellTop = Mathf.Lerp(bottom, surface, (row + 1) / (float)rows);
                         // Quad index example: with 64 columns, row 2 column 5 starts at (2 * 64 +
                         // 5) * 4 = 532.
                         int quad = (row * columns + column) * 4;
-                        vertices[quad] = new Vector3(left0, bottom0, 0f);
-                        vertices[quad + 1] = new Vector3(left0, top0, 0f);
-                        vertices[quad + 2] = new Vector3(right0, top0, 0f);
-                        vertices[quad + 3] = new Vector3(right0, bottom0, 0f);
+                        vertices[quad] = new Vector3(cellLeft, cellBottom, 0f);
+                        vertices[quad + 1] = new Vector3(cellLeft, cellTop, 0f);
+                        vertices[quad + 2] = new Vector3(cellRight, cellTop, 0f);
+                        vertices[quad + 3] = new Vector3(cellRight, cellBottom, 0f);
                     }
                 }
             }

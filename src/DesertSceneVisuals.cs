@@ -143,11 +143,11 @@ namespace BelteVo
                     float heatLight = exposure * (.022f + heatStrength * .045f);
                     float shadow = (1f - exposure) * .090f;
                     float alpha = heatLight + shadow;
-                    Color colour = new Color(1f, .58f, .20f), night = new Color(.15f, .15f, .23f);
+                    Color warm = new Color(1f, .58f, .20f), night = new Color(.15f, .15f, .23f);
                     // Warm and night colours are weighted by their share of alpha. Alpha 0 returns
                     // clear so there is no division by zero. At most alpha is .067, reached with
                     // exposure 1 and strength 1.
-                    Color blend = alpha > 0 ? (colour * heatLight + night * shadow) / alpha : Color.clear; blend.a = alpha;
+                    Color blend = alpha > 0 ? (warm * heatLight + night * shadow) / alpha : Color.clear; blend.a = alpha;
                     pixels[row * DesertLighting.Columns + column] = blend;
                 }
             overlay.SetPixels32(pixels); overlay.Apply(false, false);

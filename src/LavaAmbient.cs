@@ -37,8 +37,8 @@ namespace BelteVo
                 Vec2 extents = rounded.CalcExtents();
                 // Steps out along the platform's up direction by half-height plus the corner
                 // radius to reach its top surface.
-                Vec2 normal = p.GetGroundBody().position + p.GetGroundBody().up * (extents.y + rounded.radius);
-                SurfaceEffects.Spark(new Vector3((float)normal.x, (float)normal.y, p.transform.position.z), p.GetSpriteRenderer(), (float)extents.x);
+                Vec2 top = p.GetGroundBody().position + p.GetGroundBody().up * (extents.y + rounded.radius);
+                SurfaceEffects.Spark(new Vector3((float)top.x, (float)top.y, p.transform.position.z), p.GetSpriteRenderer(), (float)extents.x);
             }
         }
     }

@@ -38,10 +38,10 @@ namespace BelteVo
             // Solid models override the drag values above, but fragments keep the same values
             // either way.
             if(solid){ground.airFriction01=fragment?(Fix)0.94:(Fix)0.97;ground.rotationalDrag01=fragment?(Fix)0.86:(Fix)0.9;}
-            var physics=DetPhysics.Get();var earlyIndex=physics.roundedRects.ColliderIndex(shape.GetPhysicsParent().instanceId);
+            var physics=DetPhysics.Get();var index=physics.roundedRects.ColliderIndex(shape.GetPhysicsParent().instanceId);
             // Physics bodies are copied by value, so the changed copy has to be written back into
             // the array.
-            var earlyBody=physics.roundedRects.physicsBodies[earlyIndex];earlyBody.airDrag=ground.airFriction01;earlyBody.rotationalDrag=ground.rotationalDrag01;physics.roundedRects.physicsBodies[earlyIndex]=earlyBody;
+            var body=physics.roundedRects.physicsBodies[index];body.airDrag=ground.airFriction01;body.rotationalDrag=ground.rotationalDrag01;physics.roundedRects.physicsBodies[index]=body;
             // Only the bounciness depends on fragment; ApplyBody always runs.
             if(fragment) shape.SetBounciness(Fix.Zero);MapEditorBridge.ApplyBody(p);
         }

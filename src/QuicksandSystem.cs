@@ -31,7 +31,7 @@ namespace BelteVo
 
         public static void Land(PlayerPhysics physics, StickyRoundedRectangle support, Vec2 landing)
         {
-            // Unlevel the support and the player slides; CollideWithGround is private, so it is
+            // Levels the support so the player does not slide; CollideWithGround is private, so it is
             // invoked by reflection to attach the player exactly at the landing point.
             support.GetGroundBody().rotation = Fix.Zero;
             physics.GetPlayerBody().position = landing;

@@ -201,7 +201,7 @@ namespace BelteVo
             Vec2 bodyPoint = physics.GetPlayerBody().position - normal * physics.radius;
             Vector3 position = new Vector3((float)bodyPoint.x, (float)bodyPoint.y,
                 slime.transform.position.z);
-            Vector3 unity = new Vector3((float)normal.x, (float)normal.y, 0f);
+            Vector3 unityNormal = new Vector3((float)normal.x, (float)normal.y, 0f);
             SpriteRenderer renderer = ActiveSprite(physics);
             if (sandContact)
             {
@@ -220,7 +220,7 @@ namespace BelteVo
                 ? SurfaceRules.SinkFraction(sand.Elapsed)
                 : (float)Fix.Clamp01((sand.Elapsed - (Fix)lastSandOptions.SandRampStart)
             / (Fix)(lastSandOptions.SandFullSeconds - lastSandOptions.SandRampStart));
-                sinking.Set(renderer, surface, unity, fullDepth * fraction);
+                sinking.Set(renderer, surface, unityNormal, fullDepth * fraction);
                 // The slime object is inactive in alternate forms, so its private input is
                 // unreadable then and the input comes from the player record instead.
                 Vec2 input = slime.gameObject.activeInHierarchy
@@ -233,7 +233,7 @@ namespace BelteVo
                     || Fix.Abs(physics.groundedSpeed) > (Fix)0.01) && dustTimer <= Fix.Zero)
                 {
                     dustTimer = (Fix)0.3;
-                    SurfaceEffects.Sand(position, unity, renderer);
+                    SurfaceEffects.Sand(position, unityNormal, renderer);
                     if (CosmeticRandom.Next(2) == 0)
                         SurfaceAudio.PlaySand(physics.gameObject);
                 }
@@ -269,9 +269,9 @@ namespace BelteVo
         private bool IsNearHot(PlayerPhysics physics)
         {
             if (lastHot == null || lastHot.IsDestroyed) return false;
-            Vec2 pivot = lastHot.LocalPlayerPosFromPos(physics.GetPlayerBody().position, Fix.Zero);
-            Vec2 center = lastHot.PositionFromLocalPlayerPos(pivot, Fix.Zero);
-            return Vec2.Distance(center, physics.GetPlayerBody().position) <= physics.radius + (Fix)1.5;
+            Vec2 local = lastHot.LocalPlayerPosFromPos(physics.GetPlayerBody().position, Fix.Zero);
+            Vec2 nearest = lastHot.PositionFromLocalPlayerPos(local, Fix.Zero);
+            return Vec2.Distance(nearest, physics.GetPlayerBody().position) <= physics.radius + (Fix)1.5;
         }
 
         /// <summary>

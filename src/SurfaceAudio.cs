@@ -12,7 +12,7 @@ namespace BelteVo
     public static class SurfaceAudio
     {
         private static bool attempted;
-        private static UnityEngine.Object clip;
+        private static UnityEngine.Object sandClip;
         private static UnityEngine.Object bubbleClip;
         private static UnityEngine.Object leavesClip;
         private static UnityEngine.Object quicksandClip;
@@ -31,39 +31,39 @@ namespace BelteVo
             attempted = true;
             try
             {
-                Type t = Type.GetType("UnityEngine.AudioClip, UnityEngine.AudioModule", true);
+                Type clipType = Type.GetType("UnityEngine.AudioClip, UnityEngine.AudioModule", true);
                 sourceType = Type.GetType("UnityEngine.AudioSource, UnityEngine.AudioModule", true);
-                byte[] b;
+                byte[] bytes;
                 using (Stream s = typeof(SurfaceAudio).Assembly.GetManifestResourceStream("BelteVo.Sand.wav"))
-                using (MemoryStream m = new MemoryStream()) { s.CopyTo(m); b = m.ToArray(); }
+                using (MemoryStream m = new MemoryStream()) { s.CopyTo(m); bytes = m.ToArray(); }
                 // Only the sand file's header is checked: 16-bit PCM format 1 with at least a
                 // 44-byte header. The other files are decoded on the same assumption without a
                 // check.
-                if (b.Length < 44 || BitConverter.ToInt16(b, 22) != 1 || BitConverter.ToInt16(b, 34) != 16) throw new InvalidDataException("Formato de audio da areia invalido.");
+                if (bytes.Length < 44 || BitConverter.ToInt16(bytes, 22) != 1 || BitConverter.ToInt16(bytes, 34) != 16) throw new InvalidDataException("Formato de audio da areia invalido.");
                 // Samples start at byte 44 and each takes two bytes. For example, a 44,144-byte
                 // file gives 22,050 mono samples, and the sample rate is read from byte 24.
-                int rate = BitConverter.ToInt32(b, 24), count = (b.Length - 44) / 2; float[] samples = new float[count];
+                int rate = BitConverter.ToInt32(bytes, 24), count = (bytes.Length - 44) / 2; float[] samples = new float[count];
                 // Dividing by 32768 maps the signed 16-bit range onto -1 to just under 1.
-                for (int i = 0; i < count; i++) samples[i] = BitConverter.ToInt16(b, 44 + 2 * i) / 32768f;
-                MethodInfo create = t.GetMethod("Create", new[] { typeof(string), typeof(int), typeof(int), typeof(int), typeof(bool) });
-                clip = (UnityEngine.Object)create.Invoke(null, new object[] { "MELVOLIN sand scuff", count, 1, rate, false });
-                MethodInfo data = t.GetMethod("SetData", new[] { typeof(float[]), typeof(int) });
-                if (!(bool)data.Invoke(clip, new object[] { samples, 0 })) throw new InvalidDataException("Audio da areia nao carregou.");
+                for (int i = 0; i < count; i++) samples[i] = BitConverter.ToInt16(bytes, 44 + 2 * i) / 32768f;
+                MethodInfo create = clipType.GetMethod("Create", new[] { typeof(string), typeof(int), typeof(int), typeof(int), typeof(bool) });
+                sandClip = (UnityEngine.Object)create.Invoke(null, new object[] { "MELVOLIN sand scuff", count, 1, rate, false });
+                MethodInfo data = clipType.GetMethod("SetData", new[] { typeof(float[]), typeof(int) });
+                if (!(bool)data.Invoke(sandClip, new object[] { samples, 0 })) throw new InvalidDataException("Audio da areia nao carregou.");
                 using (Stream s = typeof(SurfaceAudio).Assembly.GetManifestResourceStream("BelteVo.Bubble.wav"))
-                using (MemoryStream m = new MemoryStream()) { s.CopyTo(m); b = m.ToArray(); }
-                float[] bubble = new float[(b.Length - 44) / 2];
-                for (int i = 0; i < bubble.Length; i++) bubble[i] = BitConverter.ToInt16(b, 44 + 2 * i) / 32768f;
-                bubbleClip = (UnityEngine.Object)create.Invoke(null, new object[] { "Bubble water pop", bubble.Length, 1, BitConverter.ToInt32(b, 24), false });
+                using (MemoryStream m = new MemoryStream()) { s.CopyTo(m); bytes = m.ToArray(); }
+                float[] bubble = new float[(bytes.Length - 44) / 2];
+                for (int i = 0; i < bubble.Length; i++) bubble[i] = BitConverter.ToInt16(bytes, 44 + 2 * i) / 32768f;
+                bubbleClip = (UnityEngine.Object)create.Invoke(null, new object[] { "Bubble water pop", bubble.Length, 1, BitConverter.ToInt32(bytes, 24), false });
                 if (!(bool)data.Invoke(bubbleClip, new object[] { bubble, 0 })) throw new InvalidDataException("Audio de bolha nao carregou.");
                 using (Stream s = typeof(SurfaceAudio).Assembly.GetManifestResourceStream("BelteVo.Leaves.wav"))
-                using (MemoryStream m = new MemoryStream()) { s.CopyTo(m); byte[] lb = m.ToArray(); float[] ls = new float[(lb.Length - 44) / 2]; for (int i = 0; i < ls.Length; i++) ls[i] = BitConverter.ToInt16(lb, 44 + i * 2) / 32768f; leavesClip = (UnityEngine.Object)create.Invoke(null, new object[] { "MELVOLIN leaves rustle", ls.Length, 1, BitConverter.ToInt32(lb, 24), false }); data.Invoke(leavesClip, new object[] { ls, 0 }); }
+                using (MemoryStream m = new MemoryStream()) { s.CopyTo(m); byte[] leavesBytes = m.ToArray(); float[] leaves = new float[(leavesBytes.Length - 44) / 2]; for (int i = 0; i < leaves.Length; i++) leaves[i] = BitConverter.ToInt16(leavesBytes, 44 + i * 2) / 32768f; leavesClip = (UnityEngine.Object)create.Invoke(null, new object[] { "MELVOLIN leaves rustle", leaves.Length, 1, BitConverter.ToInt32(leavesBytes, 24), false }); data.Invoke(leavesClip, new object[] { leaves, 0 }); }
                 using (Stream s = typeof(SurfaceAudio).Assembly.GetManifestResourceStream("BelteVo.Quicksand.wav"))
-                using (MemoryStream m = new MemoryStream()) { s.CopyTo(m); byte[] qb = m.ToArray(); float[] qs = new float[(qb.Length - 44) / 2]; for (int i = 0; i < qs.Length; i++) qs[i] = BitConverter.ToInt16(qb, 44 + i * 2) / 32768f; quicksandClip = (UnityEngine.Object)create.Invoke(null, new object[] { "MELVOLIN dry sinking sand", qs.Length, 1, BitConverter.ToInt32(qb, 24), false }); if (!(bool)data.Invoke(quicksandClip, new object[] { qs, 0 })) throw new InvalidDataException("Audio da areia movedica nao carregou."); }
-                oneShot = sourceType.GetMethod("PlayOneShot", new[] { t, typeof(float) });
+                using (MemoryStream m = new MemoryStream()) { s.CopyTo(m); byte[] quicksandBytes = m.ToArray(); float[] quicksand = new float[(quicksandBytes.Length - 44) / 2]; for (int i = 0; i < quicksand.Length; i++) quicksand[i] = BitConverter.ToInt16(quicksandBytes, 44 + i * 2) / 32768f; quicksandClip = (UnityEngine.Object)create.Invoke(null, new object[] { "MELVOLIN dry sinking sand", quicksand.Length, 1, BitConverter.ToInt32(quicksandBytes, 24), false }); if (!(bool)data.Invoke(quicksandClip, new object[] { quicksand, 0 })) throw new InvalidDataException("Audio da areia movedica nao carregou."); }
+                oneShot = sourceType.GetMethod("PlayOneShot", new[] { clipType, typeof(float) });
                 volume = sourceType.GetProperty("volume");
                 if (MelvolinPlugin.Log != null) MelvolinPlugin.Log.LogInfo("Sons de areia, bolha, folhas e areia movedica carregados.");
             }
-            catch (Exception e) { if (clip != null) UnityEngine.Object.Destroy(clip); clip = null; MelvolinPlugin.Log.LogWarning("Som de areia indisponivel; superficies continuam ativas: " + e.Message); }
+            catch (Exception e) { if (sandClip != null) UnityEngine.Object.Destroy(sandClip); sandClip = null; MelvolinPlugin.Log.LogWarning("Som de areia indisponivel; superficies continuam ativas: " + e.Message); }
         }
 
         public static void PlaySand(GameObject owner)
@@ -71,9 +71,9 @@ namespace BelteVo
             // A volume of zero or less skips loading entirely as well as playback.
             if (MelvolinPlugin.SandSoundVolume <= 0f) return;
             if (!attempted) Load();
-            if (clip == null || oneShot == null) return;
-            try { Play(owner, clip, MelvolinPlugin.SandSoundVolume); }
-            catch (Exception e) { if (clip != null) UnityEngine.Object.Destroy(clip); clip = null; MelvolinPlugin.Log.LogWarning("Som de areia desativado apos falha de reproducao: " + e.Message); }
+            if (sandClip == null || oneShot == null) return;
+            try { Play(owner, sandClip, MelvolinPlugin.SandSoundVolume); }
+            catch (Exception e) { if (sandClip != null) UnityEngine.Object.Destroy(sandClip); sandClip = null; MelvolinPlugin.Log.LogWarning("Som de areia desativado apos falha de reproducao: " + e.Message); }
         }
         public static void PlayBubble(GameObject owner)
         {
@@ -109,6 +109,6 @@ namespace BelteVo
         /// <summary>
         /// Resets attempted, so the next play call reloads every clip.
         /// </summary>
-        public static void Release() { if (quicksandClip != null) UnityEngine.Object.Destroy(quicksandClip); quicksandClip = null; if (leavesClip != null) UnityEngine.Object.Destroy(leavesClip); leavesClip = null; if (clip != null) UnityEngine.Object.Destroy(clip); if (bubbleClip != null) UnityEngine.Object.Destroy(bubbleClip); clip = null; attempted = false; bubbleClip = null; }
+        public static void Release() { if (quicksandClip != null) UnityEngine.Object.Destroy(quicksandClip); quicksandClip = null; if (leavesClip != null) UnityEngine.Object.Destroy(leavesClip); leavesClip = null; if (sandClip != null) UnityEngine.Object.Destroy(sandClip); if (bubbleClip != null) UnityEngine.Object.Destroy(bubbleClip); sandClip = null; attempted = false; bubbleClip = null; }
     }
 }

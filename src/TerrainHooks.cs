@@ -232,10 +232,10 @@ namespace BelteVo
             {
                 return;
             }
-            Fix scale = ExplosionRadius(__instance.explosion);
+            Fix radius = ExplosionRadius(__instance.explosion);
             // The explosion radius is scaled by the grenade collider's scale, or taken as is
             // without a collider.
-            ExplosionArea(transform.position, scale * (collider == null ? Fix.One : collider.Scale), __instance.GetInstanceID());
+            ExplosionArea(transform.position, radius * (collider == null ? Fix.One : collider.Scale), __instance.GetInstanceID());
         }
 
         public static void MissilePrefix(Missile __instance, CollisionInformation collision)

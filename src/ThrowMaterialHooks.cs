@@ -153,8 +153,8 @@ namespace BelteVo
             surface.Kind = selection.Kind;
             surface.ModelName = MaterialBall.Model(selection.Kind, selection.Model);
             surface.Options = selection.Options;
-            MaterialBall born = ball.GetComponent<MaterialBall>() ?? ball.gameObject.AddComponent<MaterialBall>();
-            born.Ball = ball;
+            MaterialBall materialBall = ball.GetComponent<MaterialBall>() ?? ball.gameObject.AddComponent<MaterialBall>();
+            materialBall.Ball = ball;
         }
 
         /// <summary>
@@ -163,10 +163,10 @@ namespace BelteVo
         /// </summary>
         public static void InitPostfix(DPhysicsRoundedRect __instance)
         {
-            MaterialBall born = __instance.GetComponent<MaterialBall>();
-            if (born != null)
+            MaterialBall materialBall = __instance.GetComponent<MaterialBall>();
+            if (materialBall != null)
             {
-                born.Initialize();
+                materialBall.Initialize();
             }
         }
     }

@@ -205,11 +205,11 @@ namespace BelteVo
             int cols = Math.Max(1, Math.Min(24, (int)Math.Ceiling((double)width / 0.45))), rows = Math.Max(1, Math.Min(16, (int)Math.Ceiling((double)height / 0.45)));
             var grid = new WoodGrid(cols, rows, width, height);
             if (!isFragment && (GetComponent<MaterialBall>() != null || WoodRules.Solid(surface.ModelName))) grid.ClipRounded(shape.radius);
-            int localCuts = grid.Count; var body = platform.GetGroundBody();
+            int cellsBefore = grid.Count; var body = platform.GetGroundBody();
             var position = body.position; var right = body.right; var up = body.up;
             foreach (var d in pending) { var q = d.Point - position; grid.Cut(new Vec2(Vec2.Dot(q, right), Vec2.Dot(q, up)), d.Radius); }
             // Hits that cut no cells leave the platform whole and spawn nothing.
-            if (grid.Count == localCuts) return;
+            if (grid.Count == cellsBefore) return;
             foreach (var r in grid.Regions())
             {
                 // Region centre is its first cell's centre shifted by half the extra cells; a
