@@ -58,8 +58,8 @@ namespace BelteVo
                 if (!spec.Enabled) continue;
                 StickyRoundedRectangle platform = Bind(spec.Id, spec.X, spec.Y);
                 if (platform == null) continue;
-                MelvolinSurface foundation = platform.GetComponent<MelvolinSurface>();
-                if (foundation != null) foundation.Options = spec;
+                MelvolinSurface surface = platform.GetComponent<MelvolinSurface>();
+                if (surface != null) surface.Options = spec;
             }
             foreach (MelvolinMapData.MotionSpec motion in doc.Motions)
             {

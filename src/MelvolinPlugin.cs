@@ -9,7 +9,7 @@ using UnityEngine;
 
 namespace BelteVo
 {
-    [BepInPlugin(Guid, "Plataforms+", "1.1.7")]
+    [BepInPlugin(Guid, "Plataforms+", Version)]
     [BepInDependency("com.MLT.MapLoader", DependencyFlags.SoftDependency)]
     [BepInDependency("com.David_Loves_JellyCar_Worlds.PlatformApi", DependencyFlags.SoftDependency)]
     [BepInDependency("com.torbenia.bopl.moreplatforms.core", DependencyFlags.HardDependency)]
@@ -172,7 +172,7 @@ namespace BelteVo
                     new HarmonyMethod(typeof(MapEditorBridge), nameof(MapEditorBridge.BeamPrefix)),
                     new HarmonyMethod(typeof(MapEditorBridge), nameof(MapEditorBridge.BeamPostfix)), null,
                     new HarmonyMethod(typeof(MapEditorBridge), nameof(MapEditorBridge.BeamFinalizer)));
-                Log.LogInfo("Plataforms+ 1.1.7 loaded.");
+                Log.LogInfo("Plataforms+ " + Version + " loaded.");
             }
             catch (Exception exception)
             {
